@@ -14,7 +14,7 @@ namespace SelvaLin.Client.Service.Extensions
 
         public static IServiceProvider ServiceProvider => serviceProvider;
 
-        public static void ConfigureServices(IServiceProvider sp)
+        public static void ConfigureServices(this IServiceProvider sp)
         {
             if (sp == null)
             {
@@ -114,7 +114,7 @@ namespace SelvaLin.Client.Service.Extensions
 
         private static void AddEveryoneModifyPerm(string folderPath)
         {
-            var directoryInfo = Directory.GetAccessControl(folderPath);
+            var directoryInfo = new DirectoryInfo(folderPath).GetAccessControl();
             // Create a SID for Everyone
             var everyoneSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
@@ -136,7 +136,7 @@ namespace SelvaLin.Client.Service.Extensions
                 PropagationFlags.None,
                 AccessControlType.Allow));
 
-            Directory.SetAccessControl(folderPath, directoryInfo);
+            new DirectoryInfo(folderPath).SetAccessControl(directoryInfo);
         }
     }
 }

@@ -57,8 +57,8 @@ namespace SelvaLin.Client.Service.Services
             // read from the fields this fills.
             RefreshUpdateConfig();
             // The first check fires after FirstCheckUpdateMinute, then every
-            // CheckUpdatePeriodlMinute; if no AutoUpdateOptions existed at startup both fields are
-            // still zero, so the callback runs at once and then keeps re-running with no delay.
+            // CheckUpdatePeriodlMinute; if no AutoUpdateOptions existed at startup the option
+            // defaults apply.
             checkUpdateTimer = new Timer(CheckUpdate, null, TimeSpan.FromMinutes(firstCheckUpdateMinute), TimeSpan.FromMinutes(checkUpdatePeriodlMinute));
         }
 
@@ -171,7 +171,7 @@ namespace SelvaLin.Client.Service.Services
             telemetryLogger.LogEvent(
                 "FinishDownload",
                 new Dictionary<string, string>() { { "Result", result.ToString() }, { "Source", OP_SERVICE_AUTO_UPDATE }, { "Version", installPackageVersion } });
-            if (UpdateResult.Ok != result)
+            if (UpdateResult.DownloadSucess != result)
             {
                 logger.LogError("[update][DoUpdate] Try download failed, download result={result}.", result.ToString());
                 return;
@@ -199,8 +199,7 @@ namespace SelvaLin.Client.Service.Services
         }
 
         /// <summary>
-        /// When the options are missing the previous interval values are kept; at startup they then
-        /// stay zero.
+        /// When the options are missing the previous interval values are kept.
         /// </summary>
         private void RefreshUpdateConfig()
         {

@@ -109,9 +109,10 @@ namespace SelvaLin.Client.Common.Services
             {
                 // Grants Everyone full control so processes running under other accounts or with
                 // other integrity can open and wait on the same mutex.
-                var mutexSecurity = new MutexSecurity();
+                MutexSecurity mutexSecurity;
                 try
                 {
+                    mutexSecurity = new MutexSecurity();
                     var rule = new MutexAccessRule(this.everyOne, MutexRights.FullControl, AccessControlType.Allow);
                     mutexSecurity.AddAccessRule(rule);
                 }
@@ -126,7 +127,7 @@ namespace SelvaLin.Client.Common.Services
 
                 // Another process can create the mutex between the failed open and this call. In
                 // that race createdNew is false and processLock still refers to the shared mutex.
-                this.processLock = new Mutex(false, CROSSPROCESSLOCKNAME, out var createdNew, mutexSecurity);
+                this.processLock = MutexAcl.Create(false, CROSSPROCESSLOCKNAME, out var createdNew, mutexSecurity);
                 if (createdNew)
                 {
                     this.logger.LogInformation("[update][UpdateService] Created the cross-process lock success.");
@@ -157,7 +158,7 @@ namespace SelvaLin.Client.Common.Services
                 {
                     // Opens only with the rights needed to rewrite the DACL. Trying again with
                     // full rights comes after the Everyone allow rule is in place.
-                    this.processLock = Mutex.OpenExisting(CROSSPROCESSLOCKNAME, MutexRights.ReadPermissions | MutexRights.ChangePermissions);
+                    this.processLock = MutexAcl.OpenExisting(CROSSPROCESSLOCKNAME, MutexRights.ReadPermissions | MutexRights.ChangePermissions);
 
                     var mutexSecurity = this.processLock.GetAccessControl();
                     var denyRule = new MutexAccessRule(this.everyOne, MutexRights.Modify | MutexRights.Synchronize, AccessControlType.Deny);

@@ -1,0 +1,42 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.Extensions.Hosting;
+using SelvaLin.Client.Service;
+using SelvaLin.Client.Service.Extensions;
+using Xunit;
+
+namespace SelvaLin.Client.Service.Tests
+{
+    public class ServiceHostTests
+    {
+        [Fact]
+        public async Task HostStartsWorkerAndItsServices()
+        {
+            var logPath = Path.Combine(CommonExtension.GetCommonConfigPath(), System.Diagnostics.Process.GetCurrentProcess().ProcessName + ".log");
+            var logStart = File.Exists(logPath) ? new FileInfo(logPath).Length : 0;
+
+            using (var host = Program.CreateHostBuilder(Array.Empty<string>()).Build())
+            {
+                await host.StartAsync();
+                await host.StopAsync();
+            }
+
+            string log;
+            using (var stream = new FileStream(logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                stream.Seek(logStart, SeekOrigin.Begin);
+                log = new StreamReader(stream).ReadToEnd();
+            }
+
+            foreach (var service in new[] { "RightClickControlService", "LogSamplingConfigService", "AutoUpdateService", "UserBehaviorService", "AppConfigAutoRefreshService" })
+            {
+                Assert.Contains($"[Worker] {service} started.", log);
+            }
+
+            // Off Windows its App Insights client has no connection string, which the Worker logs.
+            Assert.Contains("[Worker] PostEventViewService", log);
+        }
+    }
+}
