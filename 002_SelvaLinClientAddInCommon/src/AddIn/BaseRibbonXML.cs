@@ -178,10 +178,10 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
             {
                 RenderLoginGroup();
 
-                if (key == nameof(UserContext.IsLogined))
+                if (key == nameof(OPUserContext.IsLogined))
                 {
-                    SelvaLin.Client.AddIn.Common.Models.Enums.LoginStatus status = userContextReader.IsLogined ? SelvaLin.Client.AddIn.Common.Models.Enums.LoginStatus.Logged : SelvaLin.Client.AddIn.Common.Models.Enums.LoginStatus.Unlogged;
-                    formFactory.PostMessage(new List<int> { (int)CommonSelvaLinFormType.Favourite, (int)CommonSelvaLinFormType.Renewal, (int)CommonSelvaLinFormType.PersonalCenter }, MessageType.LoginStatusChange, status);
+                    SelvaLin.Client.AddIn.Common.Models.Enums.LoginStatus status = userContextReader.IsLogined ? SelvaLin.Client.AddIn.Common.Models.Enums.LoginStatus.Login : SelvaLin.Client.AddIn.Common.Models.Enums.LoginStatus.Logout;
+                    formFactory.PostMessage(new List<int> { (int)CommonSelvaLinFormType.ContentPane, (int)CommonSelvaLinFormType.Member, (int)CommonSelvaLinFormType.PersonalCenter }, MessageType.LoginStatusChange, status);
                     baseTaskPaneFactory.BroadcastMessage(MessageType.LoginStatusChange, status);
                 }
             });
@@ -460,7 +460,7 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
                 case "groupConvertPDFFromPDFTab":
                     switch (appInfo.ClientType)
                     {
-                        case ClientType.PPT:
+                        case ClientType.PowerPoint:
                             return icon.GetIcon("icon_pdf2ppt");
                         case ClientType.Word:
                             return icon.GetIcon("icon_pdf2word");
@@ -725,7 +725,7 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
                 { "SourceTab", origin },
                 { "origin", origin }
             });
-            OpenForm((int)CommonSelvaLinFormType.Favourite, new Dictionary<string, string>
+            OpenForm((int)CommonSelvaLinFormType.ContentPane, new Dictionary<string, string>
             {
                 { "origin", origin },
                 { "tab", (Int32)TemplateTab.Favourite + ""}
@@ -741,7 +741,7 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
                 { "SourceTab", origin } ,
                 { "SourceButton", "Renewal" }
             });
-            OpenForm((int)CommonSelvaLinFormType.Renewal, new Dictionary<string, string>()
+            OpenForm((int)CommonSelvaLinFormType.Member, new Dictionary<string, string>()
             {
                 { "origin", origin },
                 { "paywall", "MeMenuPremium"}
@@ -767,7 +767,7 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
                 { "SourceTab", origin },
                 { "origin", origin }
             });
-            OpenForm((int)CommonSelvaLinFormType.Settings, new Dictionary<string, string>
+            OpenForm((int)CommonSelvaLinFormType.Setting, new Dictionary<string, string>
             {
                 { "origin", origin }
             });
@@ -781,7 +781,7 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
                 { "SourceTab", origin },
                 { "origin", origin }
             });
-            OpenForm((int)CommonSelvaLinFormType.Export, new Dictionary<string, string>
+            OpenForm((int)CommonSelvaLinFormType.ExportPDF, new Dictionary<string, string>
             {
                 { "origin", origin }
             });
@@ -876,7 +876,7 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
 
                 await synchronizationContextService.RunAsync(async () =>
                 {
-                    ISelvaLinForm customerServiceForm = formFactory.CreateForm((int)CommonSelvaLinFormType.CustomerService, applicationService.ApplicationHWnd);
+                    ISelvaLinForm customerServiceForm = formFactory.CreateForm((int)CommonSelvaLinFormType.Feedback, applicationService.ApplicationHWnd);
                     await customerServiceForm.Show(new Dictionary<string, string>()
                     {
                         { "origin", origin }
@@ -895,7 +895,7 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
                 { "origin", origin }
             });
 
-            ISelvaLinForm customerServiceForm = formFactory.CreateForm((int)CommonSelvaLinFormType.CustomerService, applicationService.ApplicationHWnd);
+            ISelvaLinForm customerServiceForm = formFactory.CreateForm((int)CommonSelvaLinFormType.Feedback, applicationService.ApplicationHWnd);
             _ = customerServiceForm.Show(new Dictionary<string, string>
             {
                 { "origin", origin }
@@ -940,7 +940,7 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
             };
             if (userContextReader.IsLogined)
             {
-                OpenForm((int)CommonSelvaLinFormType.Renewal, query);
+                OpenForm((int)CommonSelvaLinFormType.Member, query);
                 return;
             }
             var loginForm = formFactory.CreateForm((int)CommonSelvaLinFormType.Login, applicationService.ApplicationHWnd);
@@ -954,7 +954,7 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
             {
                 if (userContextReader.IsLogined)
                 {
-                    OpenForm((int)CommonSelvaLinFormType.Renewal, query);
+                    OpenForm((int)CommonSelvaLinFormType.Member, query);
                 }
             };
         }
@@ -1029,7 +1029,7 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
         #region Private function
         protected void ShowListDialog(TemplateTab tab, string origin = "")
         {
-            OpenForm((int)CommonSelvaLinFormType.Favourite, new Dictionary<string, string>
+            OpenForm((int)CommonSelvaLinFormType.ContentPane, new Dictionary<string, string>
             {
                 { "tab", ((Int32)tab) + "" },
                 { "origin", origin }
@@ -1043,7 +1043,7 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
                 query = new Dictionary<string, string>();
             }
 
-            if (formType == (int)CommonSelvaLinFormType.Renewal)
+            if (formType == (int)CommonSelvaLinFormType.Member)
             {
                 if (userContextReader.Channel != null)
                 {

@@ -248,7 +248,7 @@ namespace SelvaLin.Client.AddIn.Common.Extensions
             // TryAdd again, so calling this after AddCommonServices keeps the first
             // DeviceContextReader.
             serviceCollection.AddSingleton<ITelemetryInitializer, TelemetryInitializer>();
-            serviceCollection.AddSingleton<ITelemetryLogger, ApplicationInsightsLogger>();
+            serviceCollection.AddSingleton<ITelemetryLogger, SelvaLin.Client.Common.Utils.ApplicationInsightsLogger>();
             return serviceCollection;
         }
     }

@@ -5,7 +5,8 @@ namespace SelvaLin.Client.AddIn.Common.Models
     public enum ClientSyncMessageType
     {
         ContextMenu,
-        PDFConvertedFileNotifactionShown
+        PDFConvertedFileNotifactionShown,
+        ClientStatus
     }
 
     /// <summary>

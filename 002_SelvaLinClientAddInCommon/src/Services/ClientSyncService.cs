@@ -4,6 +4,7 @@ using System.IO;
 using Microsoft.Extensions.Logging;
 using SelvaLin.Client.AddIn.Common.Models;
 using SelvaLin.Client.Common.Models.Enums;
+using Polly;
 
 namespace SelvaLin.Client.AddIn.Common.Services
 {

@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using SelvaLin.Client.AddIn.Common.Models;
 using SelvaLin.Client.AddIn.Common.Models.Enums;
 using SelvaLin.Client.Common.Models;
+using SelvaLin.Client.Common.Models.Enums;
 using SelvaLin.Client.Common.Services;
 using SelvaLin.Client.Common.Utils;
 using System;
@@ -14,9 +15,10 @@ namespace SelvaLin.Client.AddIn.Common.Services
 {
     public class PluginInfoService : IPluginInfoService
     {
-        private const string PowerPNTAddinName = "OPPowerPNTAddin";
-        private const string WordAddinName = "OPWordAddin";
-        private const string ExcelAddinName = "OPExcelAddin";
+        // AppName is the ClientType's name, so each add-in reads and writes its own section.
+        private const string PowerPNTAddinName = nameof(ClientType.PowerPoint);
+        private const string WordAddinName = nameof(ClientType.Word);
+        private const string ExcelAddinName = nameof(ClientType.Excel);
         private readonly IDirectoryService directoryService;
         private readonly string pluginInfoPath;
         private readonly IAppInfo appInfo;

@@ -354,7 +354,7 @@ namespace SelvaLin.Client.AddIn.Common.Services
                     // responsive. Its result is only logged.
                     _ = Task.Run(() =>
                     {
-                        var status = webView2RuntimeService.InstallWebView2Runtime(forceUpgrade: false);
+                        var status = webView2RuntimeService.InstallWebView2Runtime(silentMode: false);
                         logger.LogInformation(string.Format("Install WebView2 runtime status:{0}, TraceId: {{TraceId}}, ConstantId: {{ConstantId}}", status), WebviewTraceId, ConstantId);
                     });
                 }

@@ -7,6 +7,11 @@ namespace SelvaLin.Client.Common.Services
     public interface IOfficeInactiveRuleService
     {
         /// <summary>
+        /// Records that an add-in is working now.
+        /// </summary>
+        void WriteHeartbeatFile();
+
+        /// <summary>
         /// True when no add-in has written a heartbeat within the timeout.
         /// </summary>
         bool IsOfficeInactive(double busyStatusTimeoutMinute);

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Threading;
 using Microsoft.Extensions.Logging;
+using SelvaLin.Client.Common.Utils;
 
 namespace SelvaLin.Client.Common.Services
 {
@@ -19,6 +20,22 @@ namespace SelvaLin.Client.Common.Services
         public OfficeInactiveRuleService(ILogger<OfficeInactiveRuleService> logger)
         {
             this.logger = logger;
+        }
+
+        public void WriteHeartbeatFile()
+        {
+            try
+            {
+                RunLocked(() =>
+                {
+                    FileHelper.WriteAllText(heartbeatPath, DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture));
+                    return true;
+                });
+            }
+            catch (Exception ex)
+            {
+                logger.LogWarning(ex, "[OfficeInactiveRuleService:WriteHeartbeatFile] Write heartbeat failed.");
+            }
         }
 
         public bool IsOfficeInactive(double busyStatusTimeoutMinute)

@@ -26,5 +26,24 @@ namespace SelvaLin.Client.Common.Services
                 return process.ExitCode;
             }
         }
+
+        public void OpenUri(string uri)
+        {
+            Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true })?.Dispose();
+        }
+
+        public int OpenUriWaitExit(string uri)
+        {
+            using (var process = Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true }))
+            {
+                if (process == null)
+                {
+                    return 0;
+                }
+
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
     }
 }

@@ -10,13 +10,26 @@ namespace SelvaLin.Client.Common.Utils
         /// </summary>
         public static void WriteAllText(string path, string contents, Encoding encoding = null)
         {
+            CreateFolderOf(path);
+            File.WriteAllText(path, contents, encoding ?? Encoding.UTF8);
+        }
+
+        /// <summary>
+        /// Opens the file, creating its folder first.
+        /// </summary>
+        public static FileStream GetFileStream(string path, FileMode mode, FileAccess access, FileShare share)
+        {
+            CreateFolderOf(path);
+            return new FileStream(path, mode, access, share);
+        }
+
+        private static void CreateFolderOf(string path)
+        {
             var directory = Path.GetDirectoryName(path);
             if (!string.IsNullOrEmpty(directory))
             {
                 Directory.CreateDirectory(directory);
             }
-
-            File.WriteAllText(path, contents, encoding ?? Encoding.UTF8);
         }
     }
 }

@@ -61,6 +61,8 @@ namespace SelvaLin.Client.AddIn.Common.Models.Enums
         /// </summary>
         Claim = 28,
 
-        Redeem
+        Redeem,
+
+        PDFPreview = 30
     }
 }

@@ -7,6 +7,7 @@ using SelvaLin.Client.AddIn.Common.Properties;
 using SelvaLin.Client.AddIn.Common.Services;
 using SelvaLin.Client.Common.Models;
 using SelvaLin.Client.Common.Utils;
+using SelvaLin.Client.AddIn.Common.Models.Enums;
 
 namespace SelvaLin.Client.AddIn.Common.Models.FormConfigs
 {
@@ -49,7 +50,7 @@ namespace SelvaLin.Client.AddIn.Common.Models.FormConfigs
             this.screenAdapterService =
                 screenAdapterService ?? throw new ArgumentNullException(nameof(screenAdapterService));
             this.telemetryLogger = telemetryLogger ?? throw new ArgumentNullException(nameof(telemetryLogger));
-            FormType = (int)FormTypeEnum.FEEDBACK;
+            FormType = (int)CommonSelvaLinFormType.Feedback;
             Url = this.appInfo.PageEndpoint + "/feedback.html";
             IsTopMost = this.pluginInfoService.FormTopMostStatus;
             NeedCloseOldForm = false;

@@ -2,6 +2,7 @@ using System;
 using SelvaLin.Client.AddIn.Common.Form;
 using SelvaLin.Client.AddIn.Common.Services;
 using SelvaLin.Client.Common.Models;
+using SelvaLin.Client.AddIn.Common.Models.Enums;
 
 namespace SelvaLin.Client.AddIn.Common.Models.FormConfigs
 {
@@ -18,7 +19,7 @@ namespace SelvaLin.Client.AddIn.Common.Models.FormConfigs
             this.appInfo = appInfo ?? throw new ArgumentNullException(nameof(appInfo));
             this.screenAdapterService =
                 screenAdapterService ?? throw new ArgumentNullException(nameof(screenAdapterService));
-            FormType = (int)FormTypeEnum.LOGIN;
+            FormType = (int)CommonSelvaLinFormType.Login;
             Url = this.appInfo.PageEndpoint + "/login.html";
             IsDialogForm = true;
             // The 747×531 size goes through GetClientSizeWithFixedSize rather than being set as

@@ -2,6 +2,7 @@ using System;
 using SelvaLin.Client.AddIn.Common.Form;
 using SelvaLin.Client.AddIn.Common.Services;
 using SelvaLin.Client.Common.Models;
+using SelvaLin.Client.AddIn.Common.Models.Enums;
 
 namespace SelvaLin.Client.AddIn.Common.Models.FormConfigs
 {
@@ -21,7 +22,7 @@ namespace SelvaLin.Client.AddIn.Common.Models.FormConfigs
             this.appInfo = appInfo ?? throw new ArgumentNullException(nameof(appInfo));
             this.screenAdapterService =
                 screenAdapterService ?? throw new ArgumentNullException(nameof(screenAdapterService));
-            FormType = (int) FormTypeEnum.MEMBER;
+            FormType = (int)CommonSelvaLinFormType.Member;
             ReuseWebView2 = false;
             IsTopMost = this.pluginInfoService.FormTopMostStatus;
             OnInit = form =>

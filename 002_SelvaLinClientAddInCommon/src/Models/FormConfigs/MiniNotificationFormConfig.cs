@@ -40,7 +40,7 @@ namespace SelvaLin.Client.AddIn.Common.Models.FormConfigs
             this.appInfo = appInfo ?? throw new ArgumentNullException(nameof(appInfo));
             this.screenAdapterService =
                 screenAdapterService ?? throw new ArgumentNullException(nameof(screenAdapterService));
-            FormType = (int)FormTypeEnum.MIN_NOTIFICATION;
+            FormType = (int)CommonSelvaLinFormType.MiniNotification;
             Url = this.appInfo.PageEndpoint + "/miniNotification.html";
             IsTopMost = true;
             ReuseWebView2 = false;

@@ -2,6 +2,7 @@ using System;
 using SelvaLin.Client.AddIn.Common.Form;
 using SelvaLin.Client.AddIn.Common.Services;
 using SelvaLin.Client.Common.Models;
+using SelvaLin.Client.AddIn.Common.Models.Enums;
 
 namespace SelvaLin.Client.AddIn.Common.Models.FormConfigs
 {
@@ -18,7 +19,7 @@ namespace SelvaLin.Client.AddIn.Common.Models.FormConfigs
             this.appInfo = appInfo ?? throw new ArgumentNullException(nameof(appInfo));
             this.screenAdapterService =
                 screenAdapterService ?? throw new ArgumentNullException(nameof(screenAdapterService));
-            FormType = (int)FormTypeEnum.PROTOCOL;
+            FormType = (int)CommonSelvaLinFormType.Protocol;
             Url = this.appInfo.PageEndpoint + "/protocol.html";
             IsDialogForm = true;
             OnInit = form =>

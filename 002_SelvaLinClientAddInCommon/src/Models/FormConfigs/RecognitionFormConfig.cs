@@ -3,6 +3,7 @@ using SelvaLin.Client.AddIn.Common.AddIn;
 using SelvaLin.Client.AddIn.Common.Form;
 using SelvaLin.Client.AddIn.Common.Services;
 using SelvaLin.Client.Common.Models;
+using SelvaLin.Client.AddIn.Common.Models.Enums;
 
 namespace SelvaLin.Client.AddIn.Common.Models.FormConfigs
 {
@@ -23,7 +24,7 @@ namespace SelvaLin.Client.AddIn.Common.Models.FormConfigs
             this.appInfo = appInfo ?? throw new ArgumentNullException(nameof(appInfo));
             this.screenAdapterService =
                 screenAdapterService ?? throw new ArgumentNullException(nameof(screenAdapterService));
-            this.FormType = (int)FormTypeEnum.RECOGNITION;
+            this.FormType = (int)CommonSelvaLinFormType.Recognition;
             Url = this.appInfo.PageEndpoint + "/ocrRecognition.html";
             IsTopMost = pluginInfoService.FormTopMostStatus;
             OnInit = form =>

@@ -7,5 +7,11 @@ namespace SelvaLin.Client.Common.Models.Enums
     public enum ClientType
     {
         Free,
+
+        PowerPoint,
+
+        Word,
+
+        Excel,
     }
 }

@@ -93,7 +93,7 @@ namespace SelvaLin.Client.Common.Services
             var body = message.Message;
             switch (messageType)
             {
-                case ClientSyncMessageType.PDFToolBoxInvokeNotification:
+                case ClientSyncMessageType.ContextMenu:
                     {
                         // Reading Value on ApplicationHWnd throws when the handle has no value.
                         // The handle read here is not used to create the form, because the
@@ -127,7 +127,7 @@ namespace SelvaLin.Client.Common.Services
                     {
                         var pdfConvertTab = (PDFConvertTab)tabId;
                         telemetryLogger.LogEvent("OP_PDF_Button_Click", new Dictionary<string, string> { { "origin", origin }, { "Type", pdfConvertTab.ToString() } });
-                        var form = formFactory.GetForm((int)FormType.PDFToolBox);
+                        var form = formFactory.GetForm((int)CommonSelvaLinFormType.ConvertPDF);
                         // A live toolbox is reused and sent the new file instead of a second
                         // window being opened. A disposed form counts as absent and is recreated.
                         if (form != null && !form.IsDisposed)
@@ -143,7 +143,7 @@ namespace SelvaLin.Client.Common.Services
                             // arrive on another thread.
                             synchronizationContextService.RunAsync(() =>
                               {
-                                  this.formFactory.PostMessage((int)FormType.PDFToolBox, MessageType.PDFInfo, pdfInfo);
+                                  this.formFactory.PostMessage((int)CommonSelvaLinFormType.ConvertPDF, MessageType.PDFInfo, pdfInfo);
                                   // The host window is minimized after the toolbox is posted to or
                                   // shown, so the toolbox is what the user sees.
                                   this.applicationService.MinimizeApplicationWindow();
@@ -157,7 +157,7 @@ namespace SelvaLin.Client.Common.Services
                                  // The created form is assigned back to the captured local. The
                                  // exception handler here does not see failures raised inside the
                                  // posted delegate.
-                                 form = formFactory.CreateForm((int)FormType.PDFToolBox, applicationService.ApplicationHWnd);
+                                 form = formFactory.CreateForm((int)CommonSelvaLinFormType.ConvertPDF, applicationService.ApplicationHWnd);
                                  form.Show(new Dictionary<string, string> { { "tab", tabId.ToString() }, { "origin", origin }, { "filePath", filePath } });
                                  this.applicationService.MinimizeApplicationWindow();
                              });

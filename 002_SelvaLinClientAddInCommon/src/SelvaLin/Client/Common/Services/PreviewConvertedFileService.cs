@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using SelvaLin.Client.Common.Models.Enums;
 
 namespace SelvaLin.Client.Common.Services
 {
@@ -113,10 +114,10 @@ namespace SelvaLin.Client.Common.Services
             {
                 try
                 {
-                    var form = formFactory.GetForm((int)FormType.PDFToolBox);
+                    var form = formFactory.GetForm((int)CommonSelvaLinFormType.ConvertPDF);
                     if (form == null || form.IsDisposed)
                     {
-                        form = formFactory.CreateForm((int)FormType.PDFToolBox, applicationService.ApplicationHWnd);
+                        form = formFactory.CreateForm((int)CommonSelvaLinFormType.ConvertPDF, applicationService.ApplicationHWnd);
                         // The clientTabMap indexer throws KeyNotFoundException for a client type
                         // other than PowerPoint, Word or Excel. The catch below only logs that
                         // failure.
@@ -251,7 +252,7 @@ namespace SelvaLin.Client.Common.Services
             // GetValueOrDefault yields 0 when the host handle is unknown, and that 0 is also
             // passed to the form in the "hwnd" query value.
             var hwnd = applicationService.ApplicationHWnd.GetValueOrDefault();
-            var form = formFactory.CreateForm((int)FormType.PDFPreview, hwnd);
+            var form = formFactory.CreateForm((int)CommonSelvaLinFormType.PDFPreview, hwnd);
             var query = AddEventLogJsonToQuery(new Dictionary<string, string> { { "originPDFFilePath", originPDFPath }, { "hwnd", hwnd.ToString() }, { "type", "0" } }, eventLogJson);
             // The factory may return null for the preview form. In that case nothing is shown.
             if (form == null)

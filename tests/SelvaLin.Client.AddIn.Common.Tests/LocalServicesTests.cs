@@ -1,0 +1,185 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Extensions.Logging.Abstractions;
+using PdfSharp.Pdf.IO;
+using SelvaLin.Client.AddIn.Common.Models;
+using SelvaLin.Client.AddIn.Common.Models.Enums;
+using SelvaLin.Client.AddIn.Common.Models.Responses;
+using SelvaLin.Client.AddIn.Common.Services;
+using SelvaLin.Client.Common.Models.Enums;
+using SelvaLin.Client.Common.Services;
+using Xunit;
+using TaskStatus = SelvaLin.Client.AddIn.Common.Models.Enums.TaskStatus;
+
+namespace SelvaLin.Client.AddIn.Common.Tests
+{
+    public class LocalServicesTests
+    {
+        [Fact]
+        public void PluginInfoKeepsASectionPerAddIn()
+        {
+            using (var folder = new TempFolder())
+            {
+                var directoryService = new DirectoryService(new TestAppInfo(), folder.Path);
+                PluginInfoService ForClient(ClientType client) => new PluginInfoService(directoryService, new TestAppInfo(client), NullLogger<IPluginInfoService>.Instance);
+
+                ForClient(ClientType.Word).UpdateFormTopMostStatus(false);
+                ForClient(ClientType.Word).AddRecentUsedFont(new OPBaseFontInfo { Id = "font-1" });
+
+                Assert.False(ForClient(ClientType.Word).FormTopMostStatus);
+                Assert.True(ForClient(ClientType.PowerPoint).FormTopMostStatus);
+                Assert.True(ForClient(ClientType.Excel).FormTopMostStatus);
+                Assert.Equal("font-1", Assert.Single(ForClient(ClientType.Word).GetRecentUsedFonts()).Id);
+                Assert.True(File.Exists(Path.Combine(folder.Path, "User", "pluginInfo")));
+
+                // A broken file gives the quiet defaults: no welcome form, promotions used up.
+                File.WriteAllText(Path.Combine(folder.Path, "User", "pluginInfo"), "{ broken");
+                var info = ForClient(ClientType.PowerPoint).GetInfo();
+                Assert.True(info.PowerPNTPluginInfo.IsWelcomeFormClosed);
+                Assert.Equal(3, info.M365FormCountAndTime.UpsellCount);
+            }
+        }
+
+        [Fact]
+        public async Task TaskManagementReportsProgressCompletesAndCancels()
+        {
+            var tasks = new TaskManagement();
+            var release = new TaskCompletionSource<bool>();
+            var done = tasks.CreateTask(async () =>
+            {
+                await release.Task;
+                return new WebView2Response { Content = "saved" };
+            }, new CancellationTokenSource());
+
+            Assert.Equal(25u, tasks.GetTask(done, 25).MaxProgress);
+            Assert.Equal(50u, tasks.GetTask(done, 25).MaxProgress);
+            Assert.Equal(TaskStatus.Processing, tasks.GetTask(done).Status);
+            release.SetResult(true);
+            await WaitUntil(() => tasks.GetTask(done).Status == TaskStatus.Completed);
+            Assert.Equal("saved", tasks.GetTask(done).Result.Content);
+            Assert.Equal(100u, tasks.GetTask(done).MaxProgress);
+
+            var failed = tasks.CreateTask(() => Task.FromResult(new WebView2Response { Error = new Error() }), new CancellationTokenSource());
+            await WaitUntil(() => tasks.GetTask(failed).Status == TaskStatus.Failed);
+
+            var source = new CancellationTokenSource();
+            var cancelled = tasks.CreateTask(async () =>
+            {
+                await Task.Delay(Timeout.Infinite, source.Token);
+                return new WebView2Response();
+            }, source);
+            tasks.CancelTask(cancelled);
+            await WaitUntil(() => tasks.GetTask(cancelled).Status == TaskStatus.Canceled);
+            Assert.Null(tasks.GetTask("unknown"));
+        }
+
+        [Fact]
+        public async Task ClientSyncCarriesAMessageToTheOtherAddIn()
+        {
+            using (var folder = new TempFolder())
+            {
+                var directoryService = new DirectoryService(new TestAppInfo(), folder.Path);
+                var received = new TaskCompletionSource<IClientSyncMessage>();
+                using (var powerPoint = new ClientSyncService(directoryService, NullLogger<ClientSyncService>.Instance, new TestAppInfo(ClientType.PowerPoint)))
+                using (var word = new ClientSyncService(directoryService, NullLogger<ClientSyncService>.Instance, new TestAppInfo(ClientType.Word)))
+                {
+                    powerPoint.MessageReceived += message => received.TrySetException(new Exception("PowerPoint got a message for Word"));
+                    word.MessageReceived += message => received.TrySetResult(message);
+
+                    powerPoint.SendMessage(new ClientSyncMessage("{\"Path\":\"a.pdf\"}", ClientSyncMessageType.ContextMenu, ClientType.Word));
+
+                    var message = await WithTimeout(received.Task);
+                    Assert.Equal(ClientSyncMessageType.ContextMenu, message.MessageType);
+                    Assert.Equal("{\"Path\":\"a.pdf\"}", message.Message);
+                    await WaitUntil(() => Directory.GetFiles(Path.Combine(folder.Path, "ClientMessageSync")).Length == 0);
+                }
+
+                // A message left while no add-in ran is handed to the next subscriber of its type.
+                File.WriteAllText(Path.Combine(folder.Path, "ClientMessageSync", $"Word-ContextMenu-{Guid.NewGuid()}"), "waiting");
+                using (var word = new ClientSyncService(directoryService, NullLogger<ClientSyncService>.Instance, new TestAppInfo(ClientType.Word)))
+                {
+                    IClientSyncMessage replayed = null;
+                    word.MessageReceived += message => replayed = message;
+                    Assert.Equal("waiting", replayed?.Message);
+                }
+            }
+        }
+
+        [Fact]
+        public void PDFServiceMakesOnePagePerImage()
+        {
+            using (var folder = new TempFolder())
+            {
+                var images = new[] { Path.Combine(folder.Path, "1.png"), Path.Combine(folder.Path, "2.jpg") };
+                using (var bitmap = new Bitmap(40, 30))
+                {
+                    bitmap.Save(images[0], ImageFormat.Png);
+                    bitmap.Save(images[1], ImageFormat.Jpeg);
+                }
+
+                var pdf = Path.Combine(folder.Path, "out.pdf");
+                new PDFService(NullLogger<PDFService>.Instance).ConvertImagesToImagePDF(pdf, images, 400, 300);
+
+                using (var document = PdfReader.Open(pdf, PdfDocumentOpenMode.Import))
+                {
+                    Assert.Equal(2, document.PageCount);
+                    Assert.Equal(300, document.Pages[1].Height.Presentation, 3);
+                }
+
+                Assert.ThrowsAny<Exception>(() => new PDFService(NullLogger<PDFService>.Instance).ConvertImagesToImagePDF(pdf, new[] { Path.Combine(folder.Path, "missing.png") }, 400, 300));
+            }
+        }
+
+        [Fact]
+        public void OfficeServiceKeepsTheCampaignSourceInItsFile()
+        {
+            using (var folder = new TempFolder())
+            {
+                var directoryService = new DirectoryService(new TestAppInfo(), folder.Path);
+                new OfficeService(new OfficeContext(), directoryService, NullLogger<OfficeService>.Instance).CreateOfficeContextFile("Unlicensed");
+
+                var context = new OfficeContext();
+                new OfficeService(context, directoryService, NullLogger<OfficeService>.Instance);
+                Assert.Equal("Unlicensed", context.CampaignSource);
+                Assert.Throws<ArgumentException>(() => new OfficeService(new OfficeContext(), directoryService, NullLogger<OfficeService>.Instance).CreateOfficeContextFile(" "));
+            }
+        }
+
+        [Fact]
+        public void DirectoryServiceMakesTheUserFoldersAndMapsPageResources()
+        {
+            using (var folder = new TempFolder())
+            {
+                var service = new DirectoryService(new TestAppInfo(), folder.Path);
+
+                foreach (var path in new[] { service.CreateUserDirectoryIfNotExist(), service.CreateFontDirectoryIfNotExist(), service.CreateClientMessageSyncDirectoryIfNotExist(), service.CreateWebView2DirectoryIfNotExist() })
+                {
+                    Assert.StartsWith(folder.Path, path);
+                    Assert.True(Directory.Exists(path));
+                }
+
+                Assert.Equal(Path.Combine(folder.Path, "resources", "img", "a b.png"), service.GetUrlLocalFilePath("https://addin.selvalin.local/pages/resources/img/a%20b.png"));
+            }
+        }
+
+        internal static async Task WaitUntil(Func<bool> condition)
+        {
+            for (var i = 0; i < 100 && !condition(); i++)
+            {
+                await Task.Delay(50);
+            }
+
+            Assert.True(condition());
+        }
+
+        internal static async Task<T> WithTimeout<T>(Task<T> task)
+        {
+            Assert.Same(task, await Task.WhenAny(task, Task.Delay(10000)));
+            return await task;
+        }
+    }
+}
