@@ -34,6 +34,25 @@ namespace SelvaLin.Client.Service.Tests
         }
 
         [Fact]
+        public void FlightRuleStripsTheRangeLineOnlyOnFlight()
+        {
+            var bucket = System.Math.Abs(FlightHelper.GetHashFromString("machine-b")) % 100;
+            var rule = new DeviceIdFlightRuleService(NullLogger<DeviceIdFlightRuleService>.Instance, new FixedDeviceReader("machine-b"));
+
+            Assert.True(rule.TryExecute($" {bucket}, {bucket + 1}\r\n{{\"a\":1}}\nb", out var payload));
+            Assert.Equal("{\"a\":1}\nb", payload);
+            Assert.False(rule.TryExecute($"{bucket + 1},{bucket + 2}\n{{\"a\":1}}", out payload));
+            Assert.Equal(string.Empty, payload);
+            Assert.True(rule.TryExecute("{\"a\":1}", out payload));
+            Assert.Equal("{\"a\":1}", payload);
+            Assert.False(rule.TryExecute(string.Empty, out payload));
+
+            Assert.True(rule.Execute(new { ValidRange = string.Empty }));
+            Assert.False(rule.Execute(new { Range = "0,100" }));
+            Assert.False(new DeviceIdFlightRuleService(NullLogger<DeviceIdFlightRuleService>.Instance, new FixedDeviceReader(string.Empty)).Execute(new { ValidRange = "0,100" }));
+        }
+
+        [Fact]
         public void LogSampleHelperFallsBackToDefaultsOnMissingOrBrokenFile()
         {
             var path = Path.GetTempFileName();
@@ -44,18 +63,6 @@ namespace SelvaLin.Client.Service.Tests
             File.WriteAllText(path, "{\"SamplingPercentages\":{\"CheckUpdate\":25}}");
             Assert.Equal(25, LogSampleHelper.LoadSampleConfig(path).SamplingPercentages["CheckUpdate"]);
             File.Delete(path);
-        }
-
-        private class FixedDeviceReader : DeviceContextReader
-        {
-            private readonly string id;
-
-            public FixedDeviceReader(string id)
-            {
-                this.id = id;
-            }
-
-            public override string GetDeviceUniqueId() => id;
         }
     }
 }

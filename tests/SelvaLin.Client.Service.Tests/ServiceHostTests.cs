@@ -9,19 +9,24 @@ using Xunit;
 
 namespace SelvaLin.Client.Service.Tests
 {
+    [Collection("Service host")]
     public class ServiceHostTests
     {
+        private readonly ServiceHostFixture fixture;
+
+        public ServiceHostTests(ServiceHostFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
         [Fact]
         public async Task HostStartsWorkerAndItsServices()
         {
             var logPath = Path.Combine(CommonExtension.GetCommonConfigPath(), System.Diagnostics.Process.GetCurrentProcess().ProcessName + ".log");
             var logStart = File.Exists(logPath) ? new FileInfo(logPath).Length : 0;
 
-            using (var host = Program.CreateHostBuilder(Array.Empty<string>()).Build())
-            {
-                await host.StartAsync();
-                await host.StopAsync();
-            }
+            await fixture.Host.StartAsync();
+            await fixture.Host.StopAsync();
 
             string log;
             using (var stream = new FileStream(logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
