@@ -19,19 +19,8 @@ namespace SelvaLin.Client.Common.Utils
             {
                 rsa.FromXmlString(publicKey);
                 var plain = Encoding.GetEncoding(encodingName).GetBytes(plainText);
-                var blockSize = (rsa.KeySize / 8) - OaepSha1Overhead;
-                using (var stream = new MemoryStream())
-                {
-                    for (var offset = 0; offset < plain.Length; offset += blockSize)
-                    {
-                        var block = new byte[Math.Min(blockSize, plain.Length - offset)];
-                        Array.Copy(plain, offset, block, 0, block.Length);
-                        var cipher = rsa.Encrypt(block, RSAEncryptionPadding.OaepSHA1);
-                        stream.Write(cipher, 0, cipher.Length);
-                    }
-
-                    return Convert.ToBase64String(stream.ToArray());
-                }
+                var cipher = InBlocks(plain, (rsa.KeySize / 8) - OaepSha1Overhead, block => rsa.Encrypt(block, RSAEncryptionPadding.OaepSHA1));
+                return Convert.ToBase64String(cipher);
             }
         }
 
@@ -41,19 +30,24 @@ namespace SelvaLin.Client.Common.Utils
             {
                 rsa.FromXmlString(privateKey);
                 var cipher = Convert.FromBase64String(cipherText.Trim());
-                var blockSize = rsa.KeySize / 8;
-                using (var stream = new MemoryStream())
-                {
-                    for (var offset = 0; offset < cipher.Length; offset += blockSize)
-                    {
-                        var block = new byte[Math.Min(blockSize, cipher.Length - offset)];
-                        Array.Copy(cipher, offset, block, 0, block.Length);
-                        var plain = rsa.Decrypt(block, RSAEncryptionPadding.OaepSHA1);
-                        stream.Write(plain, 0, plain.Length);
-                    }
+                var plain = InBlocks(cipher, rsa.KeySize / 8, block => rsa.Decrypt(block, RSAEncryptionPadding.OaepSHA1));
+                return Encoding.UTF8.GetString(plain);
+            }
+        }
 
-                    return Encoding.UTF8.GetString(stream.ToArray());
+        private static byte[] InBlocks(byte[] data, int blockSize, Func<byte[], byte[]> transform)
+        {
+            using (var stream = new MemoryStream())
+            {
+                for (var offset = 0; offset < data.Length; offset += blockSize)
+                {
+                    var block = new byte[Math.Min(blockSize, data.Length - offset)];
+                    Array.Copy(data, offset, block, 0, block.Length);
+                    var result = transform(block);
+                    stream.Write(result, 0, result.Length);
                 }
+
+                return stream.ToArray();
             }
         }
     }
