@@ -23,7 +23,7 @@ namespace SelvaLin.Client.AddIn.Common.Exceptions
             this.code = (int)errCode;
         }
 
-        public SelvaLinException(OPResponse response) : base(response.Message)
+        public SelvaLinException(OPResponse response) : base((response ?? throw new ArgumentNullException(nameof(response))).Message)
         {
             code = response.ErrorCode;
             if(Enum.IsDefined(typeof(ErrorCode), code))

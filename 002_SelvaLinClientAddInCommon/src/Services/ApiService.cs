@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -326,7 +327,7 @@ namespace SelvaLin.Client.AddIn.Common.Services
                         // For unparseable or null error bodies, EnsureSuccessStatusCode turns the
                         // status into an HttpRequestException, so callers still get the HTTP
                         // status instead of a JSON error.
-                        if (ex is JsonReaderException || ex is ArgumentNullException)
+                        if (ex is JsonReaderException || ex is JsonSerializationException || ex is ArgumentNullException)
                         {
                             resp.EnsureSuccessStatusCode();
                         }
@@ -346,12 +347,13 @@ namespace SelvaLin.Client.AddIn.Common.Services
             catch (Exception e)
             {
                 // Timeouts surface as TaskCanceledException and socket failures as
-                // HttpRequestException wrapping WebException; both become UnavailableNetwork so
-                // retry policies can match one error code.
+                // HttpRequestException wrapping WebException (or SocketException, on runtimes
+                // whose handler uses sockets directly); both become UnavailableNetwork so retry
+                // policies can match one error code.
                 if (e is TaskCanceledException ||
                     (e is HttpRequestException &&
                     e.InnerException != null &&
-                      e.InnerException is WebException))
+                      (e.InnerException is WebException || e.InnerException is SocketException)))
                 {
                     throw new SelvaLinException(ErrorCode.UnavailableNetwork);
                 }

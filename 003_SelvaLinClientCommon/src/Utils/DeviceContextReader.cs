@@ -45,7 +45,7 @@ namespace SelvaLin.Client.Common.Utils
             return ReadValue(RegistryHive.CurrentUser, @"Software\Microsoft\Office\Common\ClientTelemetry", "MachineId");
         }
 
-        public string GetOfficeReleaseIds()
+        public virtual string GetOfficeReleaseIds()
         {
             return ReadValue(RegistryHive.LocalMachine, ClickToRunConfiguration, "ProductReleaseIds");
         }
