@@ -13,10 +13,18 @@ var data = new DataFile(args[1]);
 var builder = WebApplication.CreateBuilder();
 builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
 builder.Services.AddSingleton(data);
+builder.Services.AddSingleton<Sessions>();
 var app = builder.Build();
 
 AppConfigEndpoint.Map(app);
 FilesEndpoint.Map(app);
+
+// The add-in's API: every call carries the headers ApiService signs it with.
+var api = app.MapGroup("/").AddEndpointFilter(async (context, next) => Sessions.CheckSignature(context.HttpContext.Request) ?? await next(context));
+AuthEndpoint.Map(app, api);
+UserEndpoint.Map(api);
+MessagesEndpoint.Map(api);
+ContentEndpoint.Map(api);
 
 app.Run();
 return 0;
