@@ -89,8 +89,9 @@ namespace SelvaLin.Client.AddIn.Common.Form
                 webView.ClearControl = clearControlCallback;
                 await webView.InitializeComponentAsync();
 
-                // A new node has no token source, so the view starts as in use.
-                webViewPool[webView] = new WebViewPoolNode();
+                // A new node has no token source, so the view starts as in use. A view made
+                // without the pool stays unknown to it, so Release disposes it.
+                if (usePoolNode) webViewPool[webView] = new WebViewPoolNode();
 
                 // Add host object from DI
                 foreach (var item in webView2HostObjects)

@@ -289,7 +289,7 @@ namespace SelvaLin.Client.AddIn.Common.Services
             // The QA dialog appears only for a render process exit with this exact code, and only
             // when HandleWebView2Error agrees.
             if (args.ProcessFailedKind == CoreWebView2ProcessFailedKind.RenderProcessExited
-                && args.ExitCode == -1073740760 && HandleWebView2Error.Invoke())
+                && args.ExitCode == -1073740760 && HandleWebView2Error?.Invoke() == true)
             {
                 ShowWebView2QADialog("https://aka.ms/OPWebview2QA");
             }

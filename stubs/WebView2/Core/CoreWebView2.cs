@@ -83,6 +83,8 @@ namespace Microsoft.Web.WebView2.Core
         /// </summary>
         public void Stop() => this.navigationId++;
 
+        public void Reload() => this.Navigate(this.Source);
+
         public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext resourceContext)
         {
             var pattern = "^" + Regex.Escape(uri).Replace(@"\*", ".*") + "$";
