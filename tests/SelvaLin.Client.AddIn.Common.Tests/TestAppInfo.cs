@@ -10,8 +10,8 @@ namespace SelvaLin.Client.AddIn.Common.Tests
     {
         private readonly ClientType clientType;
 
-        public TestAppInfo(ClientType clientType = ClientType.PowerPoint, string serverEndpoint = "http://127.0.0.1:5080/")
-            : base("https://addin.selvalin.local/pages", serverEndpoint, "https://addin.selvalin.local/web")
+        public TestAppInfo(ClientType clientType = ClientType.PowerPoint, string serverEndpoint = "http://127.0.0.1:5080/", string pageEndpoint = "https://addin.selvalin.local/pages")
+            : base(pageEndpoint, serverEndpoint, "https://addin.selvalin.local/web")
         {
             this.clientType = clientType;
         }
