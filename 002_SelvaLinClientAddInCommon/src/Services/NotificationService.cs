@@ -206,8 +206,8 @@ namespace SelvaLin.Client.AddIn.Common.Services
 
         #region Private Methods
         /// <summary>
-        /// Creates the form and shows it with an origin query. On failure it closes whatever form
-        /// the factory holds for hwnd and rethrows.
+        /// Creates the form and shows it with an origin query. On failure it closes the form of that
+        /// type the factory holds for hwnd and rethrows.
         /// </summary>
         private async Task TryShowForm(int hwnd, CommonSelvaLinFormType formType)
         {
@@ -231,7 +231,7 @@ namespace SelvaLin.Client.AddIn.Common.Services
             }
             catch
             {
-                formFactory.GetForm(hwnd)?.Close();
+                formFactory.GetForm((int)formType, hwnd)?.Close();
                 throw;
             }
         }
