@@ -239,7 +239,7 @@ namespace SelvaLin.Client.AddIn.Common.Services
         /// <summary>
         /// Errors are logged here and not rethrown, so the caller does not see a failure to show.
         /// </summary>
-        private void TryShowM365Form(int hwnd, CommonSelvaLinFormType formType, Dictionary<string, string> query = null)
+        internal void TryShowM365Form(int hwnd, CommonSelvaLinFormType formType, Dictionary<string, string> query = null)
         {
             try
             {
