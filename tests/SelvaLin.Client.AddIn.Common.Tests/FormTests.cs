@@ -151,7 +151,7 @@ namespace SelvaLin.Client.AddIn.Common.Tests
         /// <summary>
         /// Runs the body on this thread with a WinForms message loop, as the add-in's UI thread.
         /// </summary>
-        private static void RunWithMessageLoop(Func<Task> body)
+        internal static void RunWithMessageLoop(Func<Task> body)
         {
             var previous = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
