@@ -25,6 +25,7 @@ using Xunit;
 
 namespace SelvaLin.Client.AddIn.Common.Tests
 {
+    [Collection(nameof(FormTests))]
     public class FormTests
     {
         [Fact]

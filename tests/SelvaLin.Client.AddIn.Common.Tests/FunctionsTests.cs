@@ -171,49 +171,6 @@ namespace SelvaLin.Client.AddIn.Common.Tests
         }
 
         [Fact]
-        public void OpenFormAndCloseFormDriveTheWindows()
-        {
-            using (var folder = new TempFolder())
-            using (var office = new System.Windows.Forms.Form())
-            {
-                var page = Path.Combine(AppConfig.PagePath, "ocrRecognition.html");
-                Directory.CreateDirectory(AppConfig.PagePath);
-                File.WriteAllText(page, "<html><head><title>Recognition</title></head></html>");
-                try
-                {
-                    FormTests.RunWithMessageLoop(async () =>
-                    {
-                        office.Show();
-                        var application = new TestApplication { ApplicationHWnd = (int)office.Handle };
-                        using (var provider = TestHost.Services(folder.Path, "http://127.0.0.1:5080/", application).BuildServiceProvider())
-                        {
-                            var functions = provider.GetRequiredService<Functions>();
-                            var recognition = (int)CommonSelvaLinFormType.Recognition;
-                            Assert.Equal((int)office.Handle, (int)Content(functions.OpenForm(recognition, "origin=test&tab=1")));
-                            var form = provider.GetRequiredService<IFormFactory>().GetForm(recognition);
-                            await LocalServicesTests.WaitUntil(() => form.WebView?.WebView2Instance.CoreWebView2?.DocumentTitle == "Recognition");
-                            Assert.True(form.Visible);
-                            Assert.EndsWith("/ocrRecognition.html?origin=test&tab=1", form.WebView.WebView2Instance.CoreWebView2.Source);
-                            // The page reaches this same object as its host object.
-                            Assert.True(form.WebView.WebView2Instance.CoreWebView2.TryGetHostObject(functions.Name, out var hostObject) && hostObject == functions);
-
-                            Content(functions.HideForm(recognition));
-                            Assert.False(form.Visible);
-                            Content(functions.CloseForm(recognition, (int)office.Handle));
-                            Assert.True(form.IsDisposed);
-                            Assert.Equal(ErrorCode.InvalidParameter, ErrorOf(functions.CloseForm(recognition)));
-                            Assert.Equal(ErrorCode.InvalidParameter, ErrorOf(functions.OpenForm((int)CommonSelvaLinFormType.Claim)));
-                        }
-                    });
-                }
-                finally
-                {
-                    File.Delete(page);
-                }
-            }
-        }
-
-        [Fact]
         public void SettingsTogglesPersistInPluginInfo()
         {
             using (var folder = new TempFolder())
@@ -318,6 +275,57 @@ namespace SelvaLin.Client.AddIn.Common.Tests
             var task = Content(functions.GetTask(taskId));
             Assert.Equal((int)status, (int)task["status"]);
             return task;
+        }
+    }
+
+    /// <summary>
+    /// With the other tests that open windows: Mono's WinForms runs them well only one after
+    /// another on one thread.
+    /// </summary>
+    [Collection(nameof(FormTests))]
+    public class FunctionsWindowTests
+    {
+        [Fact]
+        public void OpenFormAndCloseFormDriveTheWindows()
+        {
+            using (var folder = new TempFolder())
+            using (var office = new System.Windows.Forms.Form())
+            {
+                var page = Path.Combine(AppConfig.PagePath, "ocrRecognition.html");
+                Directory.CreateDirectory(AppConfig.PagePath);
+                File.WriteAllText(page, "<html><head><title>Recognition</title></head></html>");
+                try
+                {
+                    FormTests.RunWithMessageLoop(async () =>
+                    {
+                        office.Show();
+                        var application = new TestApplication { ApplicationHWnd = (int)office.Handle };
+                        using (var provider = TestHost.Services(folder.Path, "http://127.0.0.1:5080/", application).BuildServiceProvider())
+                        {
+                            var functions = provider.GetRequiredService<Functions>();
+                            var recognition = (int)CommonSelvaLinFormType.Recognition;
+                            Assert.Equal((int)office.Handle, (int)FunctionsTests.Content(functions.OpenForm(recognition, "origin=test&tab=1")));
+                            var form = provider.GetRequiredService<IFormFactory>().GetForm(recognition);
+                            await LocalServicesTests.WaitUntil(() => form.WebView?.WebView2Instance.CoreWebView2?.DocumentTitle == "Recognition");
+                            Assert.True(form.Visible);
+                            Assert.EndsWith("/ocrRecognition.html?origin=test&tab=1", form.WebView.WebView2Instance.CoreWebView2.Source);
+                            // The page reaches this same object as its host object.
+                            Assert.True(form.WebView.WebView2Instance.CoreWebView2.TryGetHostObject(functions.Name, out var hostObject) && hostObject == functions);
+
+                            FunctionsTests.Content(functions.HideForm(recognition));
+                            Assert.False(form.Visible);
+                            FunctionsTests.Content(functions.CloseForm(recognition, (int)office.Handle));
+                            Assert.True(form.IsDisposed);
+                            Assert.Equal(ErrorCode.InvalidParameter, FunctionsTests.ErrorOf(functions.CloseForm(recognition)));
+                            Assert.Equal(ErrorCode.InvalidParameter, FunctionsTests.ErrorOf(functions.OpenForm((int)CommonSelvaLinFormType.Claim)));
+                        }
+                    });
+                }
+                finally
+                {
+                    File.Delete(page);
+                }
+            }
         }
     }
 }
