@@ -151,11 +151,14 @@ namespace SelvaLin.Client.AddIn.Common.Tests
 
         /// <summary>
         /// Runs the body on this thread with a WinForms message loop, as the add-in's UI thread.
+        /// Its context posts to this thread: Mono's WindowsFormsSynchronizationContext posts to the
+        /// one thread that first made such a context, which in a test run need not be this one.
         /// </summary>
         internal static void RunWithMessageLoop(Func<Task> body)
         {
             var previous = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            SynchronizationContext.SetSynchronizationContext(new MessageLoopContext());
             try
             {
                 var task = body();
@@ -181,6 +184,26 @@ namespace SelvaLin.Client.AddIn.Common.Tests
             public string Name => "functions";
 
             public bool CanReuse => true;
+        }
+
+        /// <summary>
+        /// Posts to this thread's message queue through a control of its own, so modal loops run
+        /// the posted work too.
+        /// </summary>
+        private sealed class MessageLoopContext : SynchronizationContext
+        {
+            private readonly Control control = new Control();
+
+            public MessageLoopContext()
+            {
+                control.CreateControl();
+            }
+
+            public override void Post(SendOrPostCallback d, object state) => control.BeginInvoke(d, state);
+
+            public override void Send(SendOrPostCallback d, object state) => control.Invoke(d, state);
+
+            public override SynchronizationContext CreateCopy() => this;
         }
     }
 }

@@ -17,5 +17,7 @@ namespace SelvaLin.Client.AddIn.Common.Tests
         }
 
         public override ClientType ClientType => clientType;
+
+        public override string CommonQuestionsUrl => "https://help.selvalin.local/faq";
     }
 }

@@ -43,6 +43,7 @@ namespace SelvaLin.Client.AddIn.Common.Extensions
             serviceCollection.AddSingleton<IBaseFormConfig, FeedbackFormConfig>();
             serviceCollection.AddSingleton<IBaseFormConfig, LoginFormConfig>();
             serviceCollection.AddSingleton<IBaseFormConfig, MiniNotificationFormConfig>();
+            serviceCollection.AddSingleton<IBaseFormConfig, PDFPreviewFormConfig>();
             serviceCollection.AddSingleton<IBaseFormConfig, ProtocolFormConfig>();
             serviceCollection.AddSingleton<IBaseFormConfig, RecognitionFormConfig>();
             serviceCollection.AddSingleton<IBaseFormConfig, SettingFormConfig>();
