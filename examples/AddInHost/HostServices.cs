@@ -31,7 +31,7 @@ namespace SelvaLin.Client.AddInHost
 
         /// <summary>
         /// What the add-in does when Office loads it, on Office's UI thread: its ribbon, Explorer's
-        /// right-click requests, the converted-file preview on each document opened, the WebView2
+        /// right-click requests, the site messages, the converted-file preview on each document opened, the WebView2
         /// runtime check and the start-up prompt (welcome, what's new or M365), which the task
         /// ends with.
         /// </summary>
@@ -43,6 +43,8 @@ namespace SelvaLin.Client.AddInHost
             }
 
             provider.GetRequiredService<ContextMenuService>().RegisterContextMenuServiceToClientSyncEvents();
+            // Polls the signed-in user's site messages from here on.
+            provider.GetRequiredService<ISiteInMessageService>();
             var previewConvertedFileService = provider.GetRequiredService<PreviewConvertedFileService>();
             office.DocumentOpen += document => previewConvertedFileService.HandleOfficeFileOpenAsync(document.FullName);
 

@@ -8,6 +8,11 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using SelvaLin.Client.AddIn.Common.Services;
+using Xunit;
+
+// One test at a time: Mono's HttpListener and WebClient, loaded by tests running side by side,
+// now and then fail a read ("would block", ReceiveFailure).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SelvaLin.Client.AddIn.Common.Tests
 {
