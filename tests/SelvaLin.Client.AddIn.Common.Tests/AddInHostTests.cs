@@ -408,15 +408,6 @@ namespace SelvaLin.Client.AddIn.Common.Tests
             }
         }
 
-        /// <summary>
-        /// Office installed as Microsoft 365 without a licence (the licence itself is read from
-        /// Office's registry keys, which are empty here).
-        /// </summary>
-        private class UnlicensedOffice : DeviceContextReader
-        {
-            public override string GetOfficeReleaseIds() => "O365ProPlusRetail";
-        }
-
         private class OpenedUris : IProcessService
         {
             public List<string> Uris { get; } = new List<string>();

@@ -161,7 +161,7 @@ namespace SelvaLin.Client.AddIn.Common.Tests
                 var service = new SiteInMessageService(
                     NullLogger<ISiteInMessageService>.Instance,
                     api.CreateApiService(),
-                    new ApplicationDouble(),
+                    new TestApplication { ApplicationHWnd = 0x1234 },
                     new SynchronizationContextService(new SynchronizationContext()),
                     new PluginInfoService(directoryService, new TestAppInfo(), NullLogger<IPluginInfoService>.Instance),
                     forms,
@@ -262,7 +262,7 @@ namespace SelvaLin.Client.AddIn.Common.Tests
                 await userService.UpdateUserLoginStatus(server.SignIn(3600));
                 var pluginInfo = new PluginInfoService(directoryService, new TestAppInfo(), NullLogger<IPluginInfoService>.Instance);
                 var reader = new UserContextReader(context, directoryService);
-                var m365 = new M365ActivityService(api.CreateApiService(), pluginInfo, userService, new UnlicensedM365Device(), reader, NullLogger<M365ActivityService>.Instance);
+                var m365 = new M365ActivityService(api.CreateApiService(), pluginInfo, userService, new UnlicensedOffice(), reader, NullLogger<M365ActivityService>.Instance);
 
                 // The first start offers only the FRE; later starts read the order.
                 Assert.Equal(CommonSelvaLinFormType.UnlicensedFRE, await m365.GetM365UserFormTypeAsync());
@@ -368,13 +368,8 @@ namespace SelvaLin.Client.AddIn.Common.Tests
             }
         }
 
-        private sealed class UnlicensedM365Device : DeviceContextReader
-        {
-            public override string GetOfficeReleaseIds() => "O365ProPlusRetail";
-        }
-
         /// <summary>
-        /// No FormFactory exists yet: this records the forms asked for and has none to give.
+        /// Records the forms asked for and opens no window.
         /// </summary>
         private sealed class FormFactoryDouble : IFormFactory
         {
@@ -401,39 +396,6 @@ namespace SelvaLin.Client.AddIn.Common.Tests
             }
 
             public void PostMessageToAllForms(MessageType messageType, object data = null)
-            {
-            }
-        }
-
-        private sealed class ApplicationDouble : IApplicationService
-        {
-            public bool ApplicationActive => true;
-
-            public int? ApplicationHWnd => 0x1234;
-
-            public string ApplicationVersion => "16.0";
-
-            public string ApplicationPath => null;
-
-            public string FolderPath => null;
-
-            public string FileName => null;
-
-            public void ActivateApplication()
-            {
-            }
-
-            public void MinimizeApplicationWindow()
-            {
-            }
-
-            public string GetCustomProperty(string key) => null;
-
-            public void RemoveCustomProperty(string key)
-            {
-            }
-
-            public void Save(bool isForce = false)
             {
             }
         }

@@ -56,21 +56,22 @@ namespace SelvaLin.Client.AddIn.Common.Tests
         public async Task DownloadTasksReportProgressSaveUnderNewNamesAndCancel()
         {
             using (var folder = new TempFolder())
-            using (var server = new TestFileServer())
-            using (var provider = TestHost.Services(folder.Path, server.Endpoint).BuildServiceProvider())
+            using (var server = new LocalApi())
+            using (var provider = TestHost.Services(folder.Path, server.Url).BuildServiceProvider())
             {
                 var functions = provider.GetRequiredService<Functions>();
-                server.Files["report.pdf"] = new byte[] { 1, 2, 3 };
-                server.Files["slow.bin"] = new byte[] { 4 };
-                server.Gates["report.pdf"] = new TaskCompletionSource<bool>();
-                server.Gates["slow.bin"] = new TaskCompletionSource<bool>();
+                // Each answer waits for its gate; the server answers one request at a time.
+                var reportGate = new TaskCompletionSource<bool>();
+                var slowGate = new TaskCompletionSource<bool>();
+                server.Routes["files/report.pdf"] = request => (reportGate.Task.Wait(10000) ? 200 : 500, new byte[] { 1, 2, 3 });
+                server.Routes["files/slow.bin"] = request => (slowGate.Task.Wait(10000) ? 200 : 500, new byte[] { 4 });
                 var target = Path.Combine(folder.Path, "out");
-                var file = JsonConvert.SerializeObject(new FileDownloadModel { Url = server.Endpoint + "files/report.pdf", Name = "report.pdf", DirectoryPath = target });
+                var file = JsonConvert.SerializeObject(new FileDownloadModel { Url = server.Url + "files/report.pdf", Name = "report.pdf", DirectoryPath = target });
 
                 var first = (string)Content(functions.CreateDownloadFileWithSpecificPathTask(file));
                 Assert.Equal(30, (int)Content(functions.GetTaskWithMockStep(first, 30))["maxProgress"]);
                 Assert.Equal((int)TaskStatus.Processing, (int)Content(functions.GetTask(first))["status"]);
-                server.Gates["report.pdf"].SetResult(true);
+                reportGate.SetResult(true);
                 var done = await Finished(functions, first, TaskStatus.Completed);
                 Assert.Equal(100, (int)done["maxProgress"]);
                 Assert.Equal(Path.Combine(target, "report.pdf"), (string)done["result"]["content"]["filePath"]);
@@ -80,14 +81,14 @@ namespace SelvaLin.Client.AddIn.Common.Tests
                 Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(target, "report (1).pdf")));
 
                 // The page may name the task; cancelling it while it fetches saves nothing.
-                Assert.Equal("slow-1", (string)Content(functions.CreateDownloadFileTask(server.Endpoint + "files/slow.bin", "slow-1")));
+                Assert.Equal("slow-1", (string)Content(functions.CreateDownloadFileTask(server.Url + "files/slow.bin", "slow-1")));
                 Content(functions.CancelTask("slow-1"));
                 await Finished(functions, "slow-1", TaskStatus.Canceled);
-                server.Gates["slow.bin"].SetResult(true);
+                slowGate.SetResult(true);
                 await Task.Delay(200);
                 Assert.False(File.Exists(Path.Combine(folder.Path, "User", "slow.bin")));
 
-                var missing = await Finished(functions, (string)Content(functions.CreateDownloadFileTask(server.Endpoint + "files/none.pdf")), TaskStatus.Failed);
+                var missing = await Finished(functions, (string)Content(functions.CreateDownloadFileTask(server.Url + "files/none.pdf")), TaskStatus.Failed);
                 Assert.Equal((int)ErrorCode.UnavailableNetwork, (int)missing["result"]["error"]["code"]);
                 Assert.Equal(ErrorCode.InvalidParameter, ErrorOf(functions.CreateDownloadFileTask("")));
                 Assert.Equal(ErrorCode.InvalidParameter, ErrorOf(functions.CreateDownloadFileWithSpecificPathTask("{ \"url\": ")));
@@ -230,16 +231,16 @@ namespace SelvaLin.Client.AddIn.Common.Tests
         public async Task InstallerIsDownloadedAndItsSignatureChecked()
         {
             using (var folder = new TempFolder())
-            using (var server = new TestFileServer())
-            using (var provider = TestHost.Services(folder.Path, server.Endpoint).BuildServiceProvider())
+            using (var server = new LocalApi())
+            using (var provider = TestHost.Services(folder.Path, server.Url).BuildServiceProvider())
             {
                 var functions = provider.GetRequiredService<Functions>();
-                server.Files["setup.exe"] = new byte[4096];
-                server.Answer = body =>
+                server.Routes["files/setup.exe"] = request => (200, new byte[4096]);
+                server.Routes["appconfig"] = request =>
                 {
-                    var key = JsonConvert.DeserializeObject<AppConfigRequest>(body).RequestKeys.Single();
-                    var options = "{ \"Version\": \"9.0.0.0\", \"DownloadLink\": \"" + server.Endpoint + "files/setup.exe\" }";
-                    return JsonConvert.SerializeObject(new Dictionary<string, string> { { key, AesHelper.EncryptData(options, AesKey.GetKey) } });
+                    var key = JsonConvert.DeserializeObject<AppConfigRequest>(new StreamReader(request.InputStream).ReadToEnd()).RequestKeys.Single();
+                    var options = "{ \"Version\": \"9.0.0.0\", \"DownloadLink\": \"" + server.Url + "files/setup.exe\" }";
+                    return (200, JsonConvert.SerializeObject(new Dictionary<string, string> { { key, AesHelper.EncryptData(options, AesKey.GetKey) } }));
                 };
 
                 Assert.Equal("9.0.0.0", (string)Content(functions.GetAvailableInstallerVersion()));

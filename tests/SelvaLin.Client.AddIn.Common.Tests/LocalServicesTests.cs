@@ -92,7 +92,8 @@ namespace SelvaLin.Client.AddIn.Common.Tests
 
                     powerPoint.SendMessage(new ClientSyncMessage("{\"Path\":\"a.pdf\"}", ClientSyncMessageType.ContextMenu, ClientType.Word));
 
-                    var message = await WithTimeout(received.Task);
+                    Assert.Same(received.Task, await Task.WhenAny(received.Task, Task.Delay(10000)));
+                    var message = await received.Task;
                     Assert.Equal(ClientSyncMessageType.ContextMenu, message.MessageType);
                     Assert.Equal("{\"Path\":\"a.pdf\"}", message.Message);
                     await WaitUntil(() => Directory.GetFiles(Path.Combine(folder.Path, "ClientMessageSync")).Length == 0);
@@ -174,12 +175,6 @@ namespace SelvaLin.Client.AddIn.Common.Tests
             }
 
             Assert.True(condition());
-        }
-
-        internal static async Task<T> WithTimeout<T>(Task<T> task)
-        {
-            Assert.Same(task, await Task.WhenAny(task, Task.Delay(10000)));
-            return await task;
         }
     }
 }

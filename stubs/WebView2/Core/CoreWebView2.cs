@@ -112,14 +112,13 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         /// <summary>
-        /// Stand-in only: the page asks for a permission; returns the host's decision (Default
-        /// while a deferral taken by a handler is not completed).
+        /// Stand-in only: the page asks for a permission; returns the host's decision.
         /// </summary>
         public CoreWebView2PermissionState RequestPermission(CoreWebView2PermissionKind permissionKind)
         {
             var args = new CoreWebView2PermissionRequestedEventArgs(permissionKind);
             this.PermissionRequested?.Invoke(this, args);
-            return args.Deferral?.IsCompleted == false ? CoreWebView2PermissionState.Default : args.State;
+            return args.State;
         }
 
         /// <summary>
@@ -132,7 +131,7 @@ namespace Microsoft.Web.WebView2.Core
 
         private void Load(string uri)
         {
-            this.NavigationStarting?.Invoke(this, new CoreWebView2NavigationStartingEventArgs(uri));
+            this.NavigationStarting?.Invoke(this, new CoreWebView2NavigationStartingEventArgs());
             this.Source = uri;
             this.DocumentTitle = string.Empty;
             CoreWebView2WebResourceResponse response = null;

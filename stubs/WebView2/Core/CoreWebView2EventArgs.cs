@@ -21,19 +21,16 @@ namespace Microsoft.Web.WebView2.Core
 
     public enum CoreWebView2ProcessFailedKind
     {
-        BrowserProcessExited,
         RenderProcessExited,
     }
 
     public enum CoreWebView2ProcessFailedReason
     {
-        Unexpected,
         Crashed,
     }
 
     public enum CoreWebView2PermissionKind
     {
-        UnknownPermission,
         ClipboardRead,
     }
 
@@ -41,14 +38,10 @@ namespace Microsoft.Web.WebView2.Core
     {
         Default,
         Allow,
-        Deny,
     }
 
     public class CoreWebView2NavigationStartingEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationStartingEventArgs(string uri) => this.Uri = uri;
-
-        public string Uri { get; }
     }
 
     public class CoreWebView2DOMContentLoadedEventArgs : EventArgs
@@ -146,19 +139,17 @@ namespace Microsoft.Web.WebView2.Core
 
         public bool Handled { get; set; }
 
-        internal CoreWebView2Deferral Deferral { get; private set; }
-
         /// <summary>
-        /// Holds the decision open until the deferral is completed.
+        /// The stand-in decides at once: a deferral holds nothing open.
         /// </summary>
-        public CoreWebView2Deferral GetDeferral() => this.Deferral = new CoreWebView2Deferral();
+        public CoreWebView2Deferral GetDeferral() => new CoreWebView2Deferral();
     }
 
     public class CoreWebView2Deferral
     {
-        internal bool IsCompleted { get; private set; }
-
-        public void Complete() => this.IsCompleted = true;
+        public void Complete()
+        {
+        }
     }
 
     /// <summary>
