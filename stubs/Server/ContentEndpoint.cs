@@ -2,8 +2,8 @@
 // the app and activity manifests ("appManifest", "activityManifest", sent as they are), A/B
 // experiments ("experiments": { "<name>": { "scope": "device" | "user", "variants": { "<variant>":
 // "<allocation id>" } } }, a variant picked from a hash of the device id or user name), the FPS
-// config ("fps"), component schemas ("components": { "<id>": <schema> }) and the ribbon's cloud
-// fonts ("fonts": { "<id>": { "ribbonFontPic", "paymentType" } }, paged by start and size).
+// config ("fps") and the ribbon's cloud fonts ("fonts": { "<id>": { "ribbonFontPic",
+// "paymentType" } }, paged by start and size).
 using System.Text.Json.Nodes;
 using SelvaLin.Client.Common.Utils;
 
@@ -16,8 +16,6 @@ namespace SelvaLin.Stubs.Server
             api.MapGet("/v3.0/AddinClientConfig/appManifest/v2.0", (DataFile data) => Results.Json(data.Section("appManifest")));
             api.MapGet("/v3.0/AddinClientConfig/activityManifest/v1.0", (DataFile data) => Results.Json(data.Section("activityManifest")));
             api.MapGet("/v3.2/fps/config", (DataFile data) => Results.Json(data.Section("fps")));
-            api.MapGet("/v3.2/component/component-content/search/{componentId}", (string componentId, DataFile data) =>
-                data.Section("components")[componentId] is JsonNode schema ? Results.Json(schema) : Sessions.Error(404, 10001, "no such component"));
 
             api.MapGet("/v3.4/abplatform/deviceexperiment", (HttpRequest request, DataFile data) => Results.Json(Assign("device", request.Headers["DeviceId"].ToString(), data)));
             api.MapGet("/v3.4/abplatform/userexperiment", (HttpRequest request, DataFile data, Sessions sessions) =>

@@ -1,7 +1,7 @@
 // Stand-in for the backend's sign-in state and request checks. In memory: the tokens it issued
 // with their expiry (a refresh revokes the refresh token it used; the access token issued beside
-// it lives to its expiry, since the add-in goes on using it while an early refresh runs), what a
-// test bought through POST /stand-in/purchase, and the messages handed out for display. Every API
+// it lives to its expiry, since the add-in goes on using it while an early refresh runs) and the
+// messages handed out for display. Every API
 // request must carry the headers the add-in signs it with (DeviceId, Timestamp = UTC ticks,
 // HashToken = SHA-256 of "OP_{DeviceId}_{Timestamp}"), and calls for a user a bearer token it
 // issued; refusals use the backend's error body, { "error_code", "message", "retry" }.
@@ -18,8 +18,6 @@ namespace SelvaLin.Stubs.Server
         private readonly object gate = new object();
         private readonly Dictionary<string, Grant> byAccessToken = new Dictionary<string, Grant>();
         private readonly Dictionary<string, Grant> byRefreshToken = new Dictionary<string, Grant>();
-
-        public ConcurrentDictionary<string, Purchase> Purchases { get; } = new ConcurrentDictionary<string, Purchase>();
 
         public ConcurrentDictionary<string, bool> DisplayedMessages { get; } = new ConcurrentDictionary<string, bool>();
 
@@ -165,21 +163,5 @@ namespace SelvaLin.Stubs.Server
                 ["refreshTokenExpireTimestamp"] = this.RefreshTokenExpiresOn.ToUnixTimeSeconds(),
             };
         }
-    }
-
-    /// <summary>
-    /// What a user has bought; nothing until a test's own call to POST /stand-in/purchase.
-    /// </summary>
-    public class Purchase
-    {
-        public int VipSkuType { get; set; }
-
-        public DateTimeOffset VipSince { get; set; }
-
-        public bool M365Paid { get; set; }
-
-        public bool M365Claimed { get; set; }
-
-        public Guid OrderId { get; } = Guid.NewGuid();
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the backend's account answers: GET /v3.0/user/me (the user's entry in the data
-// file's "users" section, with VIP state from what the user bought), the M365 promotion's order
-// (GET /v3.3/m365_promotion/order_info) and whether the promotion runs now
+// file's "users" section; every user is unpaid: no VIP), the M365 promotion's order
+// (GET /v3.3/m365_promotion/order_info: none bought) and whether the promotion runs now
 // (GET /v3.3/m365_promotion/active_status, from the "m365Promotion" section's start and end).
 using System.Text.Json.Nodes;
 
@@ -23,20 +23,11 @@ namespace SelvaLin.Stubs.Server
                     return Sessions.Error(404, 404001, "no such user");
                 }
 
-                var purchase = sessions.Purchases.GetValueOrDefault(name) ?? new Purchase();
                 return Results.Json(new JsonObject
                 {
                     ["nickName"] = user["nickName"]?.GetValue<string>() ?? name,
                     ["avatar"] = Sessions.Absolute(request, user["avatar"]?.GetValue<string>()),
-                    ["isVip"] = purchase.VipSkuType > 0,
-                    ["vipSubscriptionInfo"] = purchase.VipSkuType > 0 ? new JsonObject
-                    {
-                        ["vipSkuId"] = purchase.VipSkuType,
-                        ["vipSkuType"] = purchase.VipSkuType,
-                        ["createdAt"] = purchase.VipSince,
-                        ["updatedAt"] = purchase.VipSince,
-                        ["expireAt"] = purchase.VipSince.AddDays(30),
-                    } : null,
+                    ["isVip"] = false,
                 });
             });
 
@@ -48,12 +39,11 @@ namespace SelvaLin.Stubs.Server
                     return refusal;
                 }
 
-                var purchase = sessions.Purchases.GetValueOrDefault(name) ?? new Purchase();
                 return Results.Json(new JsonObject
                 {
-                    ["orderId"] = purchase.M365Paid ? purchase.OrderId : null,
-                    ["hasPurchasedM365PromotionSku"] = purchase.M365Paid,
-                    ["hasRedeemedPrizeRecord"] = purchase.M365Paid && purchase.M365Claimed,
+                    ["orderId"] = null,
+                    ["hasPurchasedM365PromotionSku"] = false,
+                    ["hasRedeemedPrizeRecord"] = false,
                 });
             });
 

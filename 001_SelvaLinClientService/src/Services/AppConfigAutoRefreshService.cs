@@ -187,11 +187,11 @@ namespace SelvaLin.Client.Service.Services
                                     _configManager.AddOrUpdateVersion(type.Name, version);
                                 }
 
-                                // Raw options are stored as decrypted text, after the same
-                                // version line, and skip JSON population.
+                                // Raw options are stored as decrypted text and skip JSON
+                                // population; any version is still recorded.
                                 if (item is IRawOption)
                                 {
-                                    _configManager.AddOrUpdateRaw(type.Name, version != null ? "version:" + version + "\n" + data : data, Path.Combine(CommonExtension.GetCommonHighPrivilegeConfigPath(), item.FileName));
+                                    _configManager.AddOrUpdateRaw(type.Name, data, Path.Combine(CommonExtension.GetCommonHighPrivilegeConfigPath(), item.FileName));
                                     continue;
                                 }
 

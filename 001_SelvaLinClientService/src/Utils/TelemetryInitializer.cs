@@ -12,23 +12,13 @@ namespace SelvaLin.Client.Service.Utils
     /// </summary>
     public class TelemetryInitializer : ITelemetryInitializer
     {
+        private readonly DeviceContextReader deviceContextReader;
         private readonly IAppInfo appInfo;
-        private readonly Lazy<string> uniqueId;
 
         public TelemetryInitializer(DeviceContextReader deviceContextReader, IAppInfo appInfo)
         {
+            this.deviceContextReader = deviceContextReader ?? throw new ArgumentNullException(nameof(deviceContextReader));
             this.appInfo = appInfo ?? throw new ArgumentNullException(nameof(appInfo));
-            uniqueId = new Lazy<string>(() =>
-            {
-                try
-                {
-                    return deviceContextReader.GetDeviceUniqueId();
-                }
-                catch
-                {
-                    return string.Empty;
-                }
-            });
         }
 
         public void Initialize(ITelemetry telemetry)
@@ -40,7 +30,7 @@ namespace SelvaLin.Client.Service.Utils
             TryAdd(props, "RunningVersion", appInfo.RunningVersion);
             TryAdd(props, "AppPlatform", appInfo.AppPlatform);
             TryAdd(props, "ProductSource", appInfo.ReleaseChannel);
-            TryAdd(props, "UniqueId", uniqueId.Value);
+            TryAdd(props, "UniqueId", deviceContextReader.GetDeviceUniqueId());
         }
 
         private static void TryAdd(IDictionary<string, string> properties, string name, string value)

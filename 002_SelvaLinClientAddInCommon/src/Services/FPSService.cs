@@ -13,7 +13,6 @@ namespace SelvaLin.Client.AddIn.Common.Services
         private readonly IApiService apiService;
         private readonly IPluginInfoService pluginInfoService;
         private readonly ILogger<FPSService> logger;
-        private readonly Random random = new Random();
         private FPSConfigModel config;
 
         public FPSService(IApiService apiService, IPluginInfoService pluginInfoService, ILogger<FPSService> logger)
@@ -45,10 +44,7 @@ namespace SelvaLin.Client.AddIn.Common.Services
                     return false;
                 }
 
-                lock (this.random)
-                {
-                    return this.random.NextDouble() < probability;
-                }
+                return AddIn.Utils.GenerateRandomFloatNumber() < probability;
             }
             catch (Exception ex)
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 
 namespace SelvaLin.Client.AddIn.Common.Services
 {
@@ -19,7 +18,7 @@ namespace SelvaLin.Client.AddIn.Common.Services
         /// </summary>
         public SynchronizationContextService(SynchronizationContext synchronizationContext)
         {
-            this.synchronizationContext = synchronizationContext ?? new WindowsFormsSynchronizationContext();
+            this.synchronizationContext = synchronizationContext ?? throw new ArgumentNullException(nameof(synchronizationContext));
             this.threadId = Thread.CurrentThread.ManagedThreadId;
         }
 

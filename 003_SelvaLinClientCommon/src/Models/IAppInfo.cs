@@ -18,20 +18,12 @@ namespace SelvaLin.Client.Common.Models
 
         string CommonQuestionsUrl { get; }
 
-        string DistributionVersion { get; }
-
         string PageEndpoint { get; }
-
-        string OSPlatform { get; }
 
         string ReleaseChannel { get; }
 
         string RunningVersion { get; }
 
         string ServerEndpoint { get; }
-
-        string WebPageEndpoint { get; }
-
-        string GetLastInstalledVersionFromRegistry();
     }
 }

@@ -121,13 +121,16 @@ namespace SelvaLin.Client.Common.Services
                 return false;
             }
 
+            // As DeviceIdFlightRuleService reads it: an unreadable bound is 0 on the left, 100 on
+            // the right.
             var range = options.FlightRange.Split(',');
-            if (range.Length != 2
-                || !int.TryParse(range[0].Trim(), out var from)
-                || !int.TryParse(range[1].Trim(), out var to))
+            if (range.Length != 2)
             {
                 return false;
             }
+
+            var from = int.TryParse(range[0].Trim(), out var left) ? left : 0;
+            var to = int.TryParse(range[1].Trim(), out var right) ? right : 100;
 
             var bucket = Math.Abs(FlightHelper.GetHashFromString(deviceId)) % 100;
             return bucket >= from && bucket < to;
