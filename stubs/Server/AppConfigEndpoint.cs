@@ -1,7 +1,6 @@
 // Stand-in for the backend's app-config service (POST /appconfig), which the client's
 // AppConfigHttpClient asks for its options. Values come from the data file's "appConfig" section:
 //   "<ApplicationName>:<TypeName>": { "version": "3", "value": <option JSON or text> }
-// or { "version": "3", "cipher": "<text>" } for a value stored already encrypted, sent as it is.
 using System.Text.Json.Nodes;
 using SelvaLin.Client.Common.Models;
 using SelvaLin.Client.Common.Models.Requests;
@@ -30,13 +29,12 @@ namespace SelvaLin.Stubs.Server
                 }
 
                 var value = entry["value"] is JsonValue text && text.TryGetValue<string>(out var plain) ? plain : entry["value"]?.ToJsonString();
-                var cipher = entry["cipher"]?.GetValue<string>();
-                if (cipher == null && value == null)
+                if (value == null)
                 {
                     continue;
                 }
 
-                answer[key] = cipher ?? (request.Encrypt ? AesHelper.EncryptData(value, AesKey.GetKey) : value);
+                answer[key] = AesHelper.EncryptData(value, AesKey.GetKey);
                 if (entry["version"] != null)
                 {
                     answer[key + ":version"] = entry["version"].ToString();

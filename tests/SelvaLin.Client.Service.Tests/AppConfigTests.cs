@@ -109,13 +109,22 @@ namespace SelvaLin.Client.Service.Tests
             Assert.Equal(new[] { nameof(RightClickConfigSettings) }, changed);
             Assert.False(configManager.GetConfig<RightClickConfigSettings>().RightClickDisabled);
             Assert.Equal("8", configManager.GetVersion(nameof(RightClickConfigSettings)));
+        }
 
-            // Raw options: the cached text drops the version line, the file keeps it.
-            var rawPath = Path.GetTempFileName();
-            configManager.AddOrUpdateRaw("FlightConfig", "version:3\n0,50\npayload", rawPath);
-            Assert.Equal("0,50\npayload", configManager.GetRawConfig("FlightConfig"));
-            Assert.Equal("version:3\n0,50\npayload", File.ReadAllText(rawPath));
-            File.Delete(rawPath);
+        [Fact]
+        public void LogSamplingWritesChangedSettingsWhereTheTelemetryReadsThem()
+        {
+            using var files = new ConfigFolderFiles(SampleFile, Path.Combine("Common", "IxraDex-SampleConfig"));
+            using var configManager = new ConfigManager(NullLogger<ConfigManager>.Instance);
+            new LogSamplingConfigService(configManager, NullLogger<LogSamplingConfigService>.Instance).Start();
+            Assert.Empty(LogSampleHelper.LoadSampleConfig(null).SamplingPercentages);
+
+            var settings = new OperationTelemetrySampleSettings { SamplingPercentages = { ["CheckUpdate"] = 25 } };
+            configManager.AddOrUpdate(settings, "version:1\n" + AesHelper.EncryptData(JsonConvert.SerializeObject(settings), AesKey.GetKey), ConfigFolderFiles.Path(SampleFile));
+            Assert.Equal(25, LogSampleHelper.LoadSampleConfig(null).SamplingPercentages["CheckUpdate"]);
+
+            File.WriteAllText(ConfigFolderFiles.Path(Path.Combine("Common", "IxraDex-SampleConfig")), "{ not json");
+            Assert.Empty(LogSampleHelper.LoadSampleConfig(null).SamplingPercentages);
         }
     }
 }

@@ -4,10 +4,12 @@ using System.IO;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
+using SelvaLin.Client.Common.Models;
 using SelvaLin.Client.Common.Models.Enums;
 using SelvaLin.Client.Common.Models.Responses;
 using SelvaLin.Client.Common.Services;
 using SelvaLin.Client.Common.Utils;
+using SelvaLin.Client.Service.Configuration;
 using SelvaLin.Client.Service.Models;
 using SelvaLin.Client.Service.Models.Options;
 using SelvaLin.Client.Service.Services;
@@ -46,6 +48,42 @@ namespace SelvaLin.Client.Service.Tests
         }
 
         [Fact]
+        public void AutoUpdateChecksAChangedOfferAndRefusesItsUnsignedInstaller()
+        {
+            using var files = new ConfigFolderFiles("AutoUpdateOptions.json", "PrivacySetting.json");
+            var asked = new List<string>();
+            using var server = new LocalHttpServer(request =>
+            {
+                asked.Add(request.Url.AbsolutePath);
+                return Encoding.ASCII.GetBytes("MZ unsigned installer");
+            });
+            using var configManager = new ConfigManager(NullLogger<ConfigManager>.Instance);
+            var logger = new RecordingLogger<AutoUpdateService>();
+            using (var service = new AutoUpdateService(logger, fixture.Get<UpdateRuleService>(), fixture.Get<UpdateService>(), configManager, fixture.Get<ITelemetryLogger>()))
+            {
+                service.Start();
+                var options = new AutoUpdateOptions { Version = "99.0.0.0", DownloadLink = server.Url + "files/setup-auto.exe", FirstCheckUpdateMinute = 0.01, UpdateFrequencyMinuteLimit = 120, UpdateTimesLimitInOneFrequency = 2 };
+                configManager.AddOrUpdate(options, "version:1\n" + AesHelper.EncryptData(JsonConvert.SerializeObject(options), AesKey.GetKey), ConfigFolderFiles.Path("AutoUpdateOptions.json"));
+
+                var expected = new Queue<string>(new[] { "is checking update", "Locked update, do update", "Try download failed, download result=DownloadFail", "[update][CheckUpdate] Unlock update, return" });
+                while (expected.Count > 0 && logger.Messages.TryTake(out var message, 20000))
+                {
+                    if (message.Contains(expected.Peek()))
+                    {
+                        expected.Dequeue();
+                    }
+                }
+
+                Assert.Empty(expected);
+            }
+
+            Assert.Equal(new[] { "/files/setup-auto.exe" }, asked);
+            // A refused installer is not counted against the frequency limit.
+            Assert.False(File.Exists(ConfigFolderFiles.Path("PrivacySetting.json")));
+            File.Delete(Path.Combine(Path.GetTempPath(), "setup-auto.exe"));
+        }
+
+        [Fact]
         public void ProcessSilenceMatchesOnlyANewerTargetedUpdateInTimeWhileOfficeIsIdle()
         {
             using var heartbeat = new ConfigFolderFiles(Path.Combine("Common", "IxraDex-HeartBeat"));
@@ -73,10 +111,11 @@ namespace SelvaLin.Client.Service.Tests
             Assert.NotNull(Offer(o => o.TimeRange = $"{now.AddHours(-1):HH:mm},{now.AddHours(1):HH:mm}"));
             Assert.Null(Offer(o => o.TimeRange = $"{now.AddHours(1):HH:mm},{now.AddHours(2):HH:mm}"));
 
-            // A fresh add-in heartbeat: Office is busy, so only a mandatory update goes ahead.
+            // An add-in heartbeat younger than BusyStatusTimeoutMinute: Office is busy, so only a
+            // mandatory update goes ahead.
             File.WriteAllText(ConfigFolderFiles.Path(Path.Combine("Common", "IxraDex-HeartBeat")), DateTime.UtcNow.ToString("o"));
-            Assert.Null(Offer());
-            Assert.NotNull(Offer(o => o.Mandatory = true));
+            Assert.Null(Offer(o => o.BusyStatusTimeoutMinute = 30));
+            Assert.NotNull(Offer(o => { o.BusyStatusTimeoutMinute = 30; o.Mandatory = true; }));
         }
 
         [Fact]

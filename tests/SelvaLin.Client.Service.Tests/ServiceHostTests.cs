@@ -40,8 +40,8 @@ namespace SelvaLin.Client.Service.Tests
                 Assert.Contains($"[Worker] {service} started.", log);
             }
 
-            // Off Windows its App Insights client has no connection string, which the Worker logs.
-            Assert.Contains("[Worker] PostEventViewService", log);
+            // Its App Insights client is built from the hidden connection string, which is left empty.
+            Assert.Contains("[Worker] PostEventViewService could not start", log);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -6,6 +7,7 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using SelvaLin.Client.Common.Models;
 using SelvaLin.Client.Common.Utils;
 using SelvaLin.Client.Service.Extensions;
@@ -44,6 +46,20 @@ namespace SelvaLin.Client.Service.Tests
         }
 
         public override string GetDeviceUniqueId() => id;
+    }
+
+    /// <summary>
+    /// Keeps each message logged, in order.
+    /// </summary>
+    internal sealed class RecordingLogger<T> : ILogger<T>
+    {
+        public BlockingCollection<string> Messages { get; } = new BlockingCollection<string>();
+
+        public IDisposable BeginScope<TState>(TState state) => null;
+
+        public bool IsEnabled(LogLevel logLevel) => true;
+
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter) => Messages.Add(formatter(state, exception));
     }
 
     /// <summary>

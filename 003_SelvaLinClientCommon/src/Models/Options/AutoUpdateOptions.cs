@@ -39,20 +39,20 @@ namespace SelvaLin.Client.Common.Models.Options
         /// </summary>
         public string TimeRange { get; set; }
 
-        public double UpdateFrequencyMinuteLimit { get; set; } = 1440;
+        public double UpdateFrequencyMinuteLimit { get; set; }
 
-        public int UpdateTimesLimitInOneFrequency { get; set; } = 3;
+        public int UpdateTimesLimitInOneFrequency { get; set; }
 
         public double FirstCheckUpdateMinute { get; set; } = 10;
 
         public double CheckUpdatePeriodlMinute { get; set; } = 240;
 
-        public double CheckWorkStatusPeriodMinute { get; set; } = 5;
+        public double CheckWorkStatusPeriodMinute { get; set; }
 
         /// <summary>
         /// An add-in heartbeat younger than this counts as Office being busy.
         /// </summary>
-        public double BusyStatusTimeoutMinute { get; set; } = 30;
+        public double BusyStatusTimeoutMinute { get; set; }
 
         /// <inheritdoc/>
         public string FileName => "AutoUpdateOptions.json";

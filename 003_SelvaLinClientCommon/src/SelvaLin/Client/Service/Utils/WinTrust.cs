@@ -33,9 +33,11 @@ namespace SelvaLin.Client.Service.Utils
                 pcwszFilePath = filePath,
             };
             var fileInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));
+            var copied = false;
             try
             {
                 Marshal.StructureToPtr(fileInfo, fileInfoPtr, false);
+                copied = true;
                 var data = new WinTrustData
                 {
                     cbStruct = (uint)Marshal.SizeOf(typeof(WinTrustData)),
@@ -57,12 +59,17 @@ namespace SelvaLin.Client.Service.Utils
             }
             finally
             {
+                if (copied)
+                {
+                    Marshal.DestroyStructure<WinTrustFileInfo>(fileInfoPtr);
+                }
+
                 Marshal.FreeHGlobal(fileInfoPtr);
             }
         }
 
         [DllImport("wintrust.dll", ExactSpelling = true, SetLastError = false, CharSet = CharSet.Unicode)]
-        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] ref Guid pgActionID, ref WinTrustData pWVTData);
+        private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid pgActionID, ref WinTrustData pWVTData);
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct WinTrustFileInfo
