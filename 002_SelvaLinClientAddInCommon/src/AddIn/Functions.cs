@@ -406,7 +406,8 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
 
         /// <summary>
         /// query is a URL query string ("a=1&amp;b=2") for the page. Answers the window's owner
-        /// handle (the Office window), which CloseForm takes to pick this window.
+        /// handle (the Office window, shared by every window it opened); given it, CloseForm closes
+        /// the last open window of that type for that Office window.
         /// </summary>
         public string OpenForm(int formType, string query = "")
             => Run(() => OnUiThread(() => ShowForm(formType, Utils.ToQueryDictionary(query ?? string.Empty)).OwnerHwnd));
