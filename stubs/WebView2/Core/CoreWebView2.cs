@@ -5,7 +5,7 @@
 // renderer it raises navigation events later, through the synchronization context of the thread
 // that created it (at once where that thread has none). Host objects and posted messages are kept.
 // Stand-in only, for callers and tests acting as the page: PostedWebMessages, TryGetHostObject,
-// PostWebMessageFromPage, RequestPermission, FailProcess. ProcessFailed never fires by itself.
+// PostWebMessageFromPage, FailProcess. ProcessFailed never fires by itself, PermissionRequested never.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -37,7 +37,7 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
         public event EventHandler<CoreWebView2ProcessFailedEventArgs> ProcessFailed;
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
-        public event EventHandler<CoreWebView2PermissionRequestedEventArgs> PermissionRequested;
+        public event EventHandler<CoreWebView2PermissionRequestedEventArgs> PermissionRequested { add { } remove { } }
         public event EventHandler<CoreWebView2WebResourceRequestedEventArgs> WebResourceRequested;
 
         public CoreWebView2Environment Environment { get; }
@@ -109,16 +109,6 @@ namespace Microsoft.Web.WebView2.Core
         public void PostWebMessageFromPage(string webMessageAsJson, params object[] additionalObjects)
         {
             this.WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(webMessageAsJson, additionalObjects));
-        }
-
-        /// <summary>
-        /// Stand-in only: the page asks for a permission; returns the host's decision.
-        /// </summary>
-        public CoreWebView2PermissionState RequestPermission(CoreWebView2PermissionKind permissionKind)
-        {
-            var args = new CoreWebView2PermissionRequestedEventArgs(permissionKind);
-            this.PermissionRequested?.Invoke(this, args);
-            return args.State;
         }
 
         /// <summary>
