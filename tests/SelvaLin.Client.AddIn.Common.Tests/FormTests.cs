@@ -57,9 +57,13 @@ namespace SelvaLin.Client.AddIn.Common.Tests
                             new ConvertPDFFormConfig(appInfo, screen),
                             new FeedbackFormConfig(pluginInfo, appInfo, screen, telemetry),
                             new MiniNotificationFormConfig(appInfo, screen),
+                            new WelcomeFormConfig(appInfo, screen),
                         }, webView2Factory, NullLogger<FormFactory>.Instance);
 
                         Assert.Null(factory.CreateForm((int)CommonSelvaLinFormType.Claim, hwnd));
+                        // A form whose OnInit fails (the welcome window places itself by its owner) is not kept.
+                        Assert.Throws<ArgumentException>(() => factory.CreateForm((int)CommonSelvaLinFormType.Welcome, 0));
+                        Assert.Null(factory.GetForm((int)CommonSelvaLinFormType.Welcome));
 
                         // The page comes through the library's own request handler; the host objects are there.
                         var convert = factory.CreateForm((int)CommonSelvaLinFormType.ConvertPDF, hwnd);

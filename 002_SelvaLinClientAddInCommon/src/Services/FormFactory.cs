@@ -52,8 +52,8 @@ namespace SelvaLin.Client.AddIn.Common.Services
 
             var form = new SelvaLinForm(config, this.webView2Factory, ownerHwnd);
             form.Disposed += (sender, e) => this.forms.Remove(form);
-            this.forms.Add(form);
             config.OnInit?.Invoke(form);
+            this.forms.Add(form);
             return form;
         }
 
