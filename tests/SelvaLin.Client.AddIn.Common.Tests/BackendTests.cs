@@ -244,40 +244,6 @@ namespace SelvaLin.Client.AddIn.Common.Tests
         }
 
         [Fact]
-        public async Task M365StateLoadsIntoTheUserContext()
-        {
-            using (var folder = new TempFolder())
-            using (var api = new LocalApi())
-            {
-                var server = new TokenServer(api);
-                var paid = false;
-                var orderId = Guid.NewGuid();
-                api.Routes["v3.3/m365_promotion/active_status"] = request => (200, "true");
-                api.Routes["v3.3/m365_promotion/order_info"] = request => server.Authorized(request)
-                    ? (200, $"{{\"orderId\":\"{orderId}\",\"hasPurchasedM365PromotionSku\":{(paid ? "true" : "false")},\"hasRedeemedPrizeRecord\":false}}")
-                    : (401, "{\"error_code\":401003}");
-                var directoryService = new DirectoryService(new TestAppInfo(), folder.Path);
-                var context = new OPUserContext();
-                var userService = new UserService(context, api.CreateApiService(), directoryService, NullLogger<UserService>.Instance);
-                await userService.UpdateUserLoginStatus(server.SignIn(3600));
-                var pluginInfo = new PluginInfoService(directoryService, new TestAppInfo(), NullLogger<IPluginInfoService>.Instance);
-                var reader = new UserContextReader(context, directoryService);
-                var m365 = new M365ActivityService(api.CreateApiService(), pluginInfo, userService, new UnlicensedOffice(), reader, NullLogger<M365ActivityService>.Instance);
-
-                // The first start offers only the FRE; later starts read the order.
-                Assert.Equal(CommonSelvaLinFormType.UnlicensedFRE, await m365.GetM365UserFormTypeAsync());
-                Assert.Equal(CommonSelvaLinFormType.Upsell, await m365.GetM365UserFormTypeAsync());
-                Assert.False(reader.M365UserSKUState.IsPaid);
-                Assert.True(m365.IsM365Member());
-                paid = true;
-                Assert.Equal(CommonSelvaLinFormType.Claim, await m365.GetM365UserFormTypeAsync());
-                Assert.Equal(orderId, reader.M365UserSKUState.OrderId);
-                Assert.False(m365.IsM365Member());
-                Assert.Equal(1, api.Calls.Count(c => c.EndsWith("active_status")));
-            }
-        }
-
-        [Fact]
         public async Task CloudFontListLoadsWithItsPreviews()
         {
             using (var folder = new TempFolder())

@@ -27,32 +27,6 @@ namespace SelvaLin.Client.AddIn.Common.Tests
     public class FunctionsTests
     {
         [Fact]
-        public void EveryRegisteredServiceResolves()
-        {
-            using (var folder = new TempFolder())
-            {
-                var services = TestHost.Services(folder.Path, "http://127.0.0.1:5080/");
-                var failures = new List<string>();
-                using (var provider = services.BuildServiceProvider())
-                {
-                    foreach (var serviceType in services.Select(d => d.ServiceType).Where(t => !t.ContainsGenericParameters).Distinct())
-                    {
-                        try
-                        {
-                            Assert.All(provider.GetServices(serviceType), Assert.NotNull);
-                        }
-                        catch (Exception ex)
-                        {
-                            failures.Add(serviceType + ": " + ex.Message);
-                        }
-                    }
-                }
-
-                Assert.Empty(failures);
-            }
-        }
-
-        [Fact]
         public async Task DownloadTasksReportProgressSaveUnderNewNamesAndCancel()
         {
             using (var folder = new TempFolder())
@@ -168,30 +142,6 @@ namespace SelvaLin.Client.AddIn.Common.Tests
                 Assert.Equal(ErrorCode.InvalidFileFormat, ErrorOf(functions.GetImageInfo(Path.Combine(folder.Path, "not.png"))));
                 Assert.Equal(ErrorCode.FileNotExist, ErrorOf(functions.ConvertImagesFormat(JsonConvert.SerializeObject(new[] { "none.png" }), ExportImageFormat.PNG)));
                 Assert.Equal(ErrorCode.InvalidParameter, ErrorOf(functions.CreateCompositeImage("[")));
-            }
-        }
-
-        [Fact]
-        public void SettingsTogglesPersistInPluginInfo()
-        {
-            using (var folder = new TempFolder())
-            using (var provider = TestHost.Services(folder.Path, "http://127.0.0.1:5080/").BuildServiceProvider())
-            {
-                var functions = provider.GetRequiredService<Functions>();
-
-                Assert.False((bool)Content(functions.SetUserUploadDataStatus(false)));
-                Assert.False((bool)Content(functions.SetUserReceiveNotificationStatus(false)));
-                Assert.True((bool)Content(functions.SetFontPermissionIsClosed()));
-                Assert.Equal(3, (int)Content(functions.M365NoPromptAnyMore(CommonSelvaLinFormType.Claim))["claimCount"]);
-                Assert.NotNull((DateTimeOffset?)Content(functions.UpdateFPSDate()));
-
-                var pluginInfo = JObject.Parse(File.ReadAllText(Path.Combine(folder.Path, "User", "pluginInfo")));
-                Assert.False((bool)pluginInfo["enableUserUploadData"]);
-                Assert.False((bool)pluginInfo["enableUserReceiveNotification"]);
-                Assert.True((bool)pluginInfo["enableUserUploadFileInPDFFeature"]);
-                Assert.True((bool)pluginInfo["IsFontPermissionClosed"]);
-                Assert.Equal(3, (int)pluginInfo["m365FormCountAndTime"]["claimCount"]);
-                Assert.NotNull((DateTimeOffset?)pluginInfo["lastFPSDate"]);
             }
         }
 

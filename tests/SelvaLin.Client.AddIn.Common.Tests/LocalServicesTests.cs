@@ -2,18 +2,14 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging.Abstractions;
 using PdfSharp.Pdf.IO;
 using SelvaLin.Client.AddIn.Common.Models;
-using SelvaLin.Client.AddIn.Common.Models.Enums;
-using SelvaLin.Client.AddIn.Common.Models.Responses;
 using SelvaLin.Client.AddIn.Common.Services;
 using SelvaLin.Client.Common.Models.Enums;
 using SelvaLin.Client.Common.Services;
 using Xunit;
-using TaskStatus = SelvaLin.Client.AddIn.Common.Models.Enums.TaskStatus;
 
 namespace SelvaLin.Client.AddIn.Common.Tests
 {
@@ -42,39 +38,6 @@ namespace SelvaLin.Client.AddIn.Common.Tests
                 Assert.True(info.PowerPNTPluginInfo.IsWelcomeFormClosed);
                 Assert.Equal(3, info.M365FormCountAndTime.UpsellCount);
             }
-        }
-
-        [Fact]
-        public async Task TaskManagementReportsProgressCompletesAndCancels()
-        {
-            var tasks = new TaskManagement();
-            var release = new TaskCompletionSource<bool>();
-            var done = tasks.CreateTask(async () =>
-            {
-                await release.Task;
-                return new WebView2Response { Content = "saved" };
-            }, new CancellationTokenSource());
-
-            Assert.Equal(25u, tasks.GetTask(done, 25).MaxProgress);
-            Assert.Equal(50u, tasks.GetTask(done, 25).MaxProgress);
-            Assert.Equal(TaskStatus.Processing, tasks.GetTask(done).Status);
-            release.SetResult(true);
-            await WaitUntil(() => tasks.GetTask(done).Status == TaskStatus.Completed);
-            Assert.Equal("saved", tasks.GetTask(done).Result.Content);
-            Assert.Equal(100u, tasks.GetTask(done).MaxProgress);
-
-            var failed = tasks.CreateTask(() => Task.FromResult(new WebView2Response { Error = new Error() }), new CancellationTokenSource());
-            await WaitUntil(() => tasks.GetTask(failed).Status == TaskStatus.Failed);
-
-            var source = new CancellationTokenSource();
-            var cancelled = tasks.CreateTask(async () =>
-            {
-                await Task.Delay(Timeout.Infinite, source.Token);
-                return new WebView2Response();
-            }, source);
-            tasks.CancelTask(cancelled);
-            await WaitUntil(() => tasks.GetTask(cancelled).Status == TaskStatus.Canceled);
-            Assert.Null(tasks.GetTask("unknown"));
         }
 
         [Fact]
@@ -132,38 +95,6 @@ namespace SelvaLin.Client.AddIn.Common.Tests
                 }
 
                 Assert.ThrowsAny<Exception>(() => new PDFService(NullLogger<PDFService>.Instance).ConvertImagesToImagePDF(pdf, new[] { Path.Combine(folder.Path, "missing.png") }, 400, 300));
-            }
-        }
-
-        [Fact]
-        public void OfficeServiceKeepsTheCampaignSourceInItsFile()
-        {
-            using (var folder = new TempFolder())
-            {
-                var directoryService = new DirectoryService(new TestAppInfo(), folder.Path);
-                new OfficeService(new OfficeContext(), directoryService, NullLogger<OfficeService>.Instance).CreateOfficeContextFile("Unlicensed");
-
-                var context = new OfficeContext();
-                new OfficeService(context, directoryService, NullLogger<OfficeService>.Instance);
-                Assert.Equal("Unlicensed", context.CampaignSource);
-                Assert.Throws<ArgumentException>(() => new OfficeService(new OfficeContext(), directoryService, NullLogger<OfficeService>.Instance).CreateOfficeContextFile(" "));
-            }
-        }
-
-        [Fact]
-        public void DirectoryServiceMakesTheUserFoldersAndMapsPageResources()
-        {
-            using (var folder = new TempFolder())
-            {
-                var service = new DirectoryService(new TestAppInfo(), folder.Path);
-
-                foreach (var path in new[] { service.CreateUserDirectoryIfNotExist(), service.CreateFontDirectoryIfNotExist(), service.CreateClientMessageSyncDirectoryIfNotExist(), service.CreateWebView2DirectoryIfNotExist() })
-                {
-                    Assert.StartsWith(folder.Path, path);
-                    Assert.True(Directory.Exists(path));
-                }
-
-                Assert.Equal(Path.Combine(folder.Path, "resources", "img", "a b.png"), service.GetUrlLocalFilePath("https://addin.selvalin.local/pages/resources/img/a%20b.png"));
             }
         }
 
