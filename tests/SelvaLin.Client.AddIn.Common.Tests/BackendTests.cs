@@ -176,8 +176,9 @@ namespace SelvaLin.Client.AddIn.Common.Tests
                 messages["m1"] = false;
                 await WaitUntil(() => shownIds.Count == 1);
                 Assert.Equal("m1", shownIds.Single());
-                await WaitUntil(() => forms.Created.Count == 1);
+                await WaitUntil(() => forms.Form.Queries.Count == 1);
                 Assert.Equal(((int)CommonSelvaLinFormType.SiteInMessage, (int?)0x1234), forms.Created.Single());
+                Assert.Equal("m1", forms.Form.Queries.Single()["messageId"]);
 
                 userService.Logout();
                 await Task.Delay(300);
@@ -335,16 +336,18 @@ namespace SelvaLin.Client.AddIn.Common.Tests
         }
 
         /// <summary>
-        /// Records the forms asked for and opens no window.
+        /// Records the forms asked for and answers its one form, which opens no window.
         /// </summary>
         private sealed class FormFactoryDouble : IFormFactory
         {
             public ConcurrentQueue<(int, int?)> Created { get; } = new ConcurrentQueue<(int, int?)>();
 
+            public FormDouble Form { get; } = new FormDouble();
+
             public ISelvaLinForm CreateForm(int formType, int? ownerHwnd)
             {
                 Created.Enqueue((formType, ownerHwnd));
-                return null;
+                return Form;
             }
 
             public ISelvaLinForm GetForm(int formType, int? ownerHwnd = null) => null;
@@ -362,6 +365,40 @@ namespace SelvaLin.Client.AddIn.Common.Tests
             }
 
             public void PostMessageToAllForms(MessageType messageType, object data = null)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Records the queries it is shown with, without a web view or a window.
+        /// </summary>
+        private sealed class FormDouble : System.Windows.Forms.Form, ISelvaLinForm
+        {
+            public ConcurrentQueue<Dictionary<string, string>> Queries { get; } = new ConcurrentQueue<Dictionary<string, string>>();
+
+            public bool IsDialogForm => false;
+
+            public int? OwnerHwnd { get; set; }
+
+            public IWebView WebView => null;
+
+            public bool WebView2Error { get; set; }
+
+            public Task Show(Dictionary<string, string> queryKeyValuePairs)
+            {
+                Queries.Enqueue(queryKeyValuePairs);
+                return Task.CompletedTask;
+            }
+
+            public void Minimize()
+            {
+            }
+
+            public void Reload()
+            {
+            }
+
+            public void PostMessage(MessageType messageType, object data)
             {
             }
         }
