@@ -1,3 +1,5 @@
+using System;
+using SelvaLin.Client.AddIn.Common.Form;
 using SelvaLin.Client.AddIn.Common.Models.FormConfigs;
 using SelvaLin.Client.AddIn.Common.Models.Enums;
 using SelvaLin.Client.AddIn.Common.Services;
@@ -14,6 +16,12 @@ namespace SelvaLin.Client.AddInHost
             : base(pluginInfoService, appInfo, screenAdapterService)
         {
         }
+
+        /// <summary>
+        /// Keeps the window's size and place when it closes, for its next opening over this Office
+        /// window.
+        /// </summary>
+        public override Action<ISelvaLinForm> OnInit => form => form.FormClosed += this.HandelMemorableFormClosed;
     }
 
     /// <summary>

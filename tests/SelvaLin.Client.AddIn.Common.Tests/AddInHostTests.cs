@@ -118,6 +118,15 @@ namespace SelvaLin.Client.AddIn.Common.Tests
                         // Closed before the next, as some are modal.
                         host.Form(form).Close();
                     }
+
+                    // The content pane opens again where it was closed.
+                    host.Office.Ribbon.Press("buttonFavourite");
+                    await host.WaitForPage(CommonSelvaLinFormType.ContentPane, "/contentPane.html?origin=SelvaLinTab&tab=9");
+                    host.Form(CommonSelvaLinFormType.ContentPane).Location = new Point(60, 180);
+                    host.Form(CommonSelvaLinFormType.ContentPane).Close();
+                    host.Office.Ribbon.Press("buttonFavourite");
+                    await host.WaitForPage(CommonSelvaLinFormType.ContentPane, "/contentPane.html?origin=SelvaLinTab&tab=9");
+                    Assert.Equal(new Point(60, 180), host.Form(CommonSelvaLinFormType.ContentPane).Location);
                 }
             });
         }
