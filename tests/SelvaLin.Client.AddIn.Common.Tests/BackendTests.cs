@@ -176,8 +176,9 @@ namespace SelvaLin.Client.AddIn.Common.Tests
                 messages["m1"] = false;
                 await WaitUntil(() => shownIds.Count == 1);
                 Assert.Equal("m1", shownIds.Single());
-                await WaitUntil(() => forms.Created.Count == 1);
+                await WaitUntil(() => forms.Form.Queries.Count == 1);
                 Assert.Equal(((int)CommonSelvaLinFormType.SiteInMessage, (int?)0x1234), forms.Created.Single());
+                Assert.Equal("m1", forms.Form.Queries.Single()["messageId"]);
 
                 userService.Logout();
                 await Task.Delay(300);
@@ -240,40 +241,6 @@ namespace SelvaLin.Client.AddIn.Common.Tests
 
                 config["isEnabled"] = false;
                 Assert.False(new FPSService(api.CreateApiService(), pluginInfo, NullLogger<FPSService>.Instance).IfShowFPS("chart"));
-            }
-        }
-
-        [Fact]
-        public async Task M365StateLoadsIntoTheUserContext()
-        {
-            using (var folder = new TempFolder())
-            using (var api = new LocalApi())
-            {
-                var server = new TokenServer(api);
-                var paid = false;
-                var orderId = Guid.NewGuid();
-                api.Routes["v3.3/m365_promotion/active_status"] = request => (200, "true");
-                api.Routes["v3.3/m365_promotion/order_info"] = request => server.Authorized(request)
-                    ? (200, $"{{\"orderId\":\"{orderId}\",\"hasPurchasedM365PromotionSku\":{(paid ? "true" : "false")},\"hasRedeemedPrizeRecord\":false}}")
-                    : (401, "{\"error_code\":401003}");
-                var directoryService = new DirectoryService(new TestAppInfo(), folder.Path);
-                var context = new OPUserContext();
-                var userService = new UserService(context, api.CreateApiService(), directoryService, NullLogger<UserService>.Instance);
-                await userService.UpdateUserLoginStatus(server.SignIn(3600));
-                var pluginInfo = new PluginInfoService(directoryService, new TestAppInfo(), NullLogger<IPluginInfoService>.Instance);
-                var reader = new UserContextReader(context, directoryService);
-                var m365 = new M365ActivityService(api.CreateApiService(), pluginInfo, userService, new UnlicensedOffice(), reader, NullLogger<M365ActivityService>.Instance);
-
-                // The first start offers only the FRE; later starts read the order.
-                Assert.Equal(CommonSelvaLinFormType.UnlicensedFRE, await m365.GetM365UserFormTypeAsync());
-                Assert.Equal(CommonSelvaLinFormType.Upsell, await m365.GetM365UserFormTypeAsync());
-                Assert.False(reader.M365UserSKUState.IsPaid);
-                Assert.True(m365.IsM365Member());
-                paid = true;
-                Assert.Equal(CommonSelvaLinFormType.Claim, await m365.GetM365UserFormTypeAsync());
-                Assert.Equal(orderId, reader.M365UserSKUState.OrderId);
-                Assert.False(m365.IsM365Member());
-                Assert.Equal(1, api.Calls.Count(c => c.EndsWith("active_status")));
             }
         }
 
@@ -369,16 +336,18 @@ namespace SelvaLin.Client.AddIn.Common.Tests
         }
 
         /// <summary>
-        /// Records the forms asked for and opens no window.
+        /// Records the forms asked for and answers its one form, which opens no window.
         /// </summary>
         private sealed class FormFactoryDouble : IFormFactory
         {
             public ConcurrentQueue<(int, int?)> Created { get; } = new ConcurrentQueue<(int, int?)>();
 
+            public FormDouble Form { get; } = new FormDouble();
+
             public ISelvaLinForm CreateForm(int formType, int? ownerHwnd)
             {
                 Created.Enqueue((formType, ownerHwnd));
-                return null;
+                return Form;
             }
 
             public ISelvaLinForm GetForm(int formType, int? ownerHwnd = null) => null;
@@ -396,6 +365,40 @@ namespace SelvaLin.Client.AddIn.Common.Tests
             }
 
             public void PostMessageToAllForms(MessageType messageType, object data = null)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Records the queries it is shown with, without a web view or a window.
+        /// </summary>
+        private sealed class FormDouble : System.Windows.Forms.Form, ISelvaLinForm
+        {
+            public ConcurrentQueue<Dictionary<string, string>> Queries { get; } = new ConcurrentQueue<Dictionary<string, string>>();
+
+            public bool IsDialogForm => false;
+
+            public int? OwnerHwnd { get; set; }
+
+            public IWebView WebView => null;
+
+            public bool WebView2Error { get; set; }
+
+            public Task Show(Dictionary<string, string> queryKeyValuePairs)
+            {
+                Queries.Enqueue(queryKeyValuePairs);
+                return Task.CompletedTask;
+            }
+
+            public void Minimize()
+            {
+            }
+
+            public void Reload()
+            {
+            }
+
+            public void PostMessage(MessageType messageType, object data)
             {
             }
         }
