@@ -131,8 +131,6 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2PermissionRequestedEventArgs : EventArgs
     {
-        internal CoreWebView2PermissionRequestedEventArgs(CoreWebView2PermissionKind kind) => this.PermissionKind = kind;
-
         public CoreWebView2PermissionKind PermissionKind { get; }
 
         public CoreWebView2PermissionState State { get; set; }
