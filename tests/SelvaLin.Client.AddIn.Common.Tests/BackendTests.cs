@@ -157,6 +157,8 @@ namespace SelvaLin.Client.AddIn.Common.Tests
                 var directoryService = new DirectoryService(new TestAppInfo(), folder.Path);
                 var context = new OPUserContext();
                 var userService = new UserService(context, api.CreateApiService(), directoryService, NullLogger<UserService>.Instance);
+                // Its form would otherwise install WinForms' context on this thread, where no message loop runs.
+                System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
                 var forms = new FormFactoryDouble();
                 var service = new SiteInMessageService(
                     NullLogger<ISiteInMessageService>.Instance,
