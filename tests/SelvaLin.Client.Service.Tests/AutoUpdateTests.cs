@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using SelvaLin.Client.Common.Models;
@@ -62,22 +63,34 @@ namespace SelvaLin.Client.Service.Tests
             using (var service = new AutoUpdateService(logger, fixture.Get<UpdateRuleService>(), fixture.Get<UpdateService>(), configManager, fixture.Get<ITelemetryLogger>()))
             {
                 service.Start();
-                var options = new AutoUpdateOptions { Version = "99.0.0.0", DownloadLink = server.Url + "files/setup-auto.exe", FirstCheckUpdateMinute = 0.01, UpdateFrequencyMinuteLimit = 120, UpdateTimesLimitInOneFrequency = 2 };
-                configManager.AddOrUpdate(options, "version:1\n" + AesHelper.EncryptData(JsonConvert.SerializeObject(options), AesKey.GetKey), ConfigFolderFiles.Path("AutoUpdateOptions.json"));
-
-                var expected = new Queue<string>(new[] { "is checking update", "Locked update, do update", "Try download failed, download result=DownloadFail", "[update][CheckUpdate] Unlock update, return" });
-                while (expected.Count > 0 && logger.Messages.TryTake(out var message, 20000))
+                // With no options yet, the first check waits for the defaults' delay.
+                Assert.Contains(logger.Messages, message => message.Contains("FirstCheckUpdateMinute=10, CheckUpdatePeriodlMinute=240"));
+                void Offer(string version, params string[] logged)
                 {
-                    if (message.Contains(expected.Peek()))
+                    var options = new AutoUpdateOptions { Version = version, DownloadLink = server.Url + "files/setup-auto.exe", FirstCheckUpdateMinute = 0.01, UpdateFrequencyMinuteLimit = 120, UpdateTimesLimitInOneFrequency = 2 };
+                    configManager.AddOrUpdate(options, "version:1\n" + AesHelper.EncryptData(JsonConvert.SerializeObject(options), AesKey.GetKey), ConfigFolderFiles.Path("AutoUpdateOptions.json"));
+                    var expected = new Queue<string>(logged);
+                    while (expected.Count > 0 && logger.Messages.TryTake(out var message, 20000))
                     {
-                        expected.Dequeue();
+                        if (message.Contains(expected.Peek()))
+                        {
+                            expected.Dequeue();
+                        }
                     }
+
+                    Assert.Empty(expected);
                 }
 
-                Assert.Empty(expected);
+                Offer("99.0.0.0", "is checking update", "Locked update, do update", "Try download failed, download result=DownloadFail", "[update][CheckUpdate] Unlock update, return", "Version=99.0.0.0");
+                // The run then re-arms its timer for a full period; the next offer comes after that.
+                Thread.Sleep(500);
+
+                // An update that throws gives the lock back, and the timer's thread does not end the service.
+                logger.ThrowOn = "Try download failed";
+                Offer("99.1.0.0", "is checking update", "Try download failed", "[update][CheckUpdate] Unlock update, return", "Check update caught exception", "FirstCheckUpdateMinute=0.01");
             }
 
-            Assert.Equal(new[] { "/files/setup-auto.exe" }, asked);
+            Assert.Equal(new[] { "/files/setup-auto.exe", "/files/setup-auto.exe" }, asked);
             // A refused installer is not counted against the frequency limit.
             Assert.False(File.Exists(ConfigFolderFiles.Path("PrivacySetting.json")));
             File.Delete(Path.Combine(Path.GetTempPath(), "setup-auto.exe"));

@@ -49,17 +49,27 @@ namespace SelvaLin.Client.Service.Tests
     }
 
     /// <summary>
-    /// Keeps each message logged, in order.
+    /// Keeps each message logged, in order; logging a message that holds ThrowOn throws once it is kept.
     /// </summary>
     internal sealed class RecordingLogger<T> : ILogger<T>
     {
         public BlockingCollection<string> Messages { get; } = new BlockingCollection<string>();
 
+        public string ThrowOn { get; set; }
+
         public IDisposable BeginScope<TState>(TState state) => null;
 
         public bool IsEnabled(LogLevel logLevel) => true;
 
-        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter) => Messages.Add(formatter(state, exception));
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
+        {
+            var message = formatter(state, exception);
+            Messages.Add(message);
+            if (ThrowOn != null && message.Contains(ThrowOn))
+            {
+                throw new InvalidOperationException(message);
+            }
+        }
     }
 
     /// <summary>

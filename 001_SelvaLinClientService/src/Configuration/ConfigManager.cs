@@ -205,11 +205,11 @@ namespace SelvaLin.Client.Service.Configuration
                                     }
 
                                     // Raw options are cached as plain text and never decrypted.
-                                    // The event fires only when the text differs, ignoring case.
+                                    // The event fires only when the text differs.
                                     if (config is IRawOption)
                                     {
                                         if (_rawConfigs.TryGetValue(configName, out var existingValue)
-                                            && existingValue.Equals(content, StringComparison.OrdinalIgnoreCase))
+                                            && existingValue.Equals(content, StringComparison.Ordinal))
                                         {
                                             continue;
                                         }
@@ -246,7 +246,7 @@ namespace SelvaLin.Client.Service.Configuration
                                         var currentContent = JsonConvert.SerializeObject(currentValue, Formatting.Indented);
                                         var newContent = JsonConvert.SerializeObject(option, Formatting.Indented);
 
-                                        if (currentContent.Equals(newContent, StringComparison.OrdinalIgnoreCase))
+                                        if (currentContent.Equals(newContent, StringComparison.Ordinal))
                                         {
                                             continue;
                                         }

@@ -97,15 +97,16 @@ namespace SelvaLin.Client.Service.Extensions
                         where x.Lifetime == ServiceLifetime.Singleton
                         where typeof(T).IsAssignableFrom(x.ServiceType)
                         select x.ServiceType)
-                       .Select(type =>
+                       .Distinct()
+                       .SelectMany(type =>
                        {
                            try
                            {
-                               return provider.GetService(type);
+                               return provider.GetServices(type);
                            }
                            catch
                            {
-                               return null;
+                               return Enumerable.Empty<object>();
                            }
                        })
                        .Where(service => service != null);

@@ -25,7 +25,6 @@ namespace SelvaLin.Client.Service.Services
         private readonly IConfigManager configManager;
         private readonly UpdateFrequenceCheck updateFrequenceCheck;
         private Timer checkUpdateTimer;
-        private string installPackageVersion;
         private double firstCheckUpdateMinute;
         private double checkUpdatePeriodlMinute;
         private double checkInstallPeriodMinute;
@@ -68,6 +67,7 @@ namespace SelvaLin.Client.Service.Services
         public void Dispose()
         {
             logger.LogInformation("[update][Dispose] Unlock update, free related resource.");
+            configManager.ConfigChanged -= OnConfigChanged;
             updateService.Unlock();
             checkUpdateTimer?.Dispose();
         }
@@ -113,9 +113,7 @@ namespace SelvaLin.Client.Service.Services
                         return;
                     }
 
-                    // Stored in a field so that DoUpdate can tag its telemetry with it; timer
-                    // callbacks can overlap, so a second run may overwrite it in the meantime.
-                    installPackageVersion = updateResponse.Version;
+                    var installPackageVersion = updateResponse.Version;
                     // Checked before Lock so that a throttled version never takes the lock; the
                     // count is only increased in DoUpdate after a successful download.
                     if (!updateFrequenceCheck.IsUpdateFrequenceAllow(installPackageVersion, updateOption.UpdateFrequencyMinuteLimit, updateOption.UpdateTimesLimitInOneFrequency))
@@ -140,14 +138,21 @@ namespace SelvaLin.Client.Service.Services
                     }
 
                     logger.LogInformation("[update][CheckUpdate] Locked update, do update");
-                    DoUpdate(updateResponse);
-                    logger.LogInformation("[update][CheckUpdate] Unlock update, return");
-                    // Not in a finally block: if DoUpdate throws, the lock stays held until
-                    // Dispose calls Unlock, and every later check reports a manual update in
-                    // progress.
-                    updateService.Unlock();
+                    try
+                    {
+                        DoUpdate(updateResponse);
+                    }
+                    finally
+                    {
+                        logger.LogInformation("[update][CheckUpdate] Unlock update, return");
+                        updateService.Unlock();
+                    }
                     return;
                 }
+            }
+            catch (Exception ex)
+            {
+                logger.LogError(ex, "[update][CheckUpdate] Check update caught exception");
             }
             finally
             {
@@ -164,6 +169,7 @@ namespace SelvaLin.Client.Service.Services
 
         private void DoUpdate(UpdateResponse updateResponse)
         {
+            var installPackageVersion = updateResponse.Version;
             telemetryLogger.LogEvent(
                 "StartDownload",
                 new Dictionary<string, string>() { { "Source", OP_SERVICE_AUTO_UPDATE }, { "Version", installPackageVersion } });

@@ -244,7 +244,7 @@ namespace SelvaLin.Client.Service.Services
                         if (string.Compare(record.ProviderName, "Application Error", true) == 0)
                         {
                             var message = record.FormatDescription();
-                            if (message.Contains("Faulting application name: Everything.exe"))
+                            if (message != null && message.Contains("Faulting application name: Everything.exe"))
                             {
                                 _telemetryLogger.LogEvent("OP_EventView_Application_Error", new Dictionary<string, string>()
                                 {
@@ -269,7 +269,7 @@ namespace SelvaLin.Client.Service.Services
 
         private bool IsNeedCollectErrorEvent(string message)
         {
-            return message.Contains("EXCEL.EXE") || message.Contains("POWERPNT.EXE") || message.Contains("WINWORD.EXE");
+            return message != null && (message.Contains("EXCEL.EXE") || message.Contains("POWERPNT.EXE") || message.Contains("WINWORD.EXE"));
         }
         #endregion
     }

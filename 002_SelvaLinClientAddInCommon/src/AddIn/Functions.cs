@@ -129,8 +129,7 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
             this.synchronizationContextService = synchronizationContextService ?? throw new ArgumentNullException(nameof(synchronizationContextService));
             _ = experimentManagement ?? throw new ArgumentNullException(nameof(experimentManagement));
 
-            // UpdateService hands these events to its WebClient on each DownloadAsync, so they are
-            // subscribed before any download starts.
+            // UpdateService raises these for its WebClient's downloads.
             this.updateService.DownloadProgressChanged += (sender, e) =>
             {
                 if (installerDownload != null)

@@ -119,7 +119,7 @@ namespace SelvaLin.Client.Common.Models
                     {
                         // The cast throws if DisplayVersion is stored as a non-string type, which
                         // also leaves the field empty.
-                        this.appVersion = (string)key.GetValue("DisplayVersion", "default");
+                        this.appVersion = (string)key.GetValue("DisplayVersion");
                     }
                 }
             }
@@ -140,7 +140,7 @@ namespace SelvaLin.Client.Common.Models
                 {
                     using (RegistryKey key = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\MSSelvaLin"))
                     {
-                        this.releaseChannel = (string)key.GetValue("ProductSource", "default");
+                        this.releaseChannel = (string)key.GetValue("ProductSource");
                     }
                 }
             }

@@ -77,6 +77,8 @@ namespace SelvaLin.Client.Common.Services
                 // WebClient and HttpWebRequest in the process.
                 ServicePointManager.CheckCertificateRevocationList = true;
                 this.client = new WebClient();
+                this.client.DownloadFileCompleted += (sender, e) => this.DownloadFileCompleted?.Invoke(sender, e);
+                this.client.DownloadProgressChanged += (sender, e) => this.DownloadProgressChanged?.Invoke(sender, e);
             }
             catch (Exception ex)
             {
@@ -126,7 +128,8 @@ namespace SelvaLin.Client.Common.Services
                 }
 
                 // Another process can create the mutex between the failed open and this call. In
-                // that race createdNew is false and processLock still refers to the shared mutex.
+                // that race createdNew is false and processLock refers to the shared mutex, which
+                // is kept.
                 this.processLock = MutexAcl.Create(false, CROSSPROCESSLOCKNAME, out var createdNew, mutexSecurity);
                 if (createdNew)
                 {
@@ -134,21 +137,7 @@ namespace SelvaLin.Client.Common.Services
                     return;
                 }
 
-                this.logger.LogError("[update][UpdateService] Created the cross-process lock failed.");
-
-                try
-                {
-                    // The shared mutex from the constructor above is overwritten, so only threads
-                    // that hold this fallback handle are serialized.
-                    this.processLock = new Mutex(false, INNERPROCESSLOCKNAME);
-                    this.logger.LogInformation("[update][UpdateService] Create inner-process lock sucess.");
-                }
-                catch (Exception ex)
-                {
-                    this.logger.LogError("[update][UpdateService] Create inner-process lock failed, exception={exception}.", ex);
-                    this.logger.LogError(ex, "[update][UpdateService] Create inner-process lock failed");
-                }
-
+                this.logger.LogInformation("[update][UpdateService] Open existing cross-process lock sucess.");
                 return;
             }
 
@@ -174,6 +163,7 @@ namespace SelvaLin.Client.Common.Services
 
                     // Opening again with default rights gives a handle that can WaitOne and
                     // ReleaseMutex. The handle that changed permissions lacks Synchronize.
+                    this.processLock.Dispose();
                     this.processLock = Mutex.OpenExisting(CROSSPROCESSLOCKNAME);
                 }
                 catch (UnauthorizedAccessException ex)
@@ -367,12 +357,8 @@ namespace SelvaLin.Client.Common.Services
             {
                 if (this.client != null)
                 {
-                    // Each call adds the handlers again, so repeated calls raise the completion
-                    // and progress events more than once. If the client is null, the method falls
-                    // through to return false with no telemetry.
-                    this.client.DownloadFileCompleted += this.DownloadFileCompleted;
-                    this.client.DownloadProgressChanged += this.DownloadProgressChanged;
-
+                    // If the client is null, the method falls through to return false with no
+                    // telemetry.
                     this.client.DownloadFileAsync(uri, this.installPackagePath);
                     return true;
                 }
@@ -477,9 +463,12 @@ namespace SelvaLin.Client.Common.Services
             }
 
             // Checked again right before execution, because the file in the shared temp folder may
-            // have been replaced after download.
+            // have been replaced after download. The file is held open, for others to read only,
+            // from this check until the installer has run, so it cannot be replaced in between.
+            var installPackageLock = File.Open(this.installPackagePath, FileMode.Open, FileAccess.Read, FileShare.Read);
             if (!this.CheckSignature())
             {
+                installPackageLock.Dispose();
                 this.logger.LogError("[update][Install] Check signature failed.");
                 return UpdateResult.InstallFail;
             }
@@ -524,6 +513,10 @@ namespace SelvaLin.Client.Common.Services
                         });
                 }
                 return UpdateResult.InstallFail;
+            }
+            finally
+            {
+                installPackageLock.Dispose();
             }
 
             return UpdateResult.Success;
