@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
@@ -64,6 +65,13 @@ namespace SelvaLin.Client.AddIn.Common.Tests
 
                 var missing = await Finished(functions, (string)Content(functions.CreateDownloadFileTask(server.Url + "files/none.pdf")), TaskStatus.Failed);
                 Assert.Equal((int)ErrorCode.UnavailableNetwork, (int)missing["result"]["error"]["code"]);
+
+                // A job that throws ends Failed, on either poll.
+                var broken = provider.GetRequiredService<ITaskManagement>().CreateTask(() => throw new IOException("disk full"), new CancellationTokenSource());
+                await LocalServicesTests.WaitUntil(() => (int)Content(functions.GetTaskWithMockStep(broken, 30))["status"] != (int)TaskStatus.Processing);
+                Assert.Equal((int)TaskStatus.Failed, (int)Content(functions.GetTaskWithMockStep(broken, 30))["status"]);
+                await Finished(functions, broken, TaskStatus.Failed);
+
                 Assert.Equal(ErrorCode.InvalidParameter, ErrorOf(functions.CreateDownloadFileTask("")));
                 Assert.Equal(ErrorCode.InvalidParameter, ErrorOf(functions.CreateDownloadFileWithSpecificPathTask("{ \"url\": ")));
                 Assert.Equal(ErrorCode.InvalidParameter, ErrorOf(functions.GetTask("no-such-task")));

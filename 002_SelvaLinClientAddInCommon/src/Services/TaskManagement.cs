@@ -42,7 +42,7 @@ namespace SelvaLin.Client.AddIn.Common.Services
         /// </summary>
         public string CreateTask(string taskId, Func<Task<WebView2Response>> func, CancellationTokenSource tokenSource, uint limitProgress = 100)
         {
-            ManualResetEvent mre = new ManualResetEvent(false);
+            ManualResetEventSlim mre = new ManualResetEventSlim(false);
             ValueTuple<TaskModel, Task<WebView2Response>, CancellationTokenSource> item1 = new ValueTuple<TaskModel, Task<WebView2Response>, CancellationTokenSource>(new TaskModel()
             {
                 MaxProgress = 0,
@@ -54,7 +54,7 @@ namespace SelvaLin.Client.AddIn.Common.Services
                 {
                     // The job waits until its entry is in dict, so a fast job cannot finish before
                     // GetTask can find it; after 5 seconds it runs anyway.
-                    mre.WaitOne(5000);
+                    mre.Wait(5000);
                     return await func().ConfigureAwait(false);
                 }, tokenSource.Token);
 
@@ -104,13 +104,17 @@ namespace SelvaLin.Client.AddIn.Common.Services
                     {
                         item.Item1.Status = Common.Models.Enums.TaskStatus.Canceled;
                     }
+                    else if (item.Item2.IsFaulted)
+                    {
+                        item.Item1.Status = Common.Models.Enums.TaskStatus.Failed;
+                    }
                     else if (item.Item2.IsCompleted)
                     {
                         // A finished job jumps straight to its ceiling, e.g. a LimitProgress of
                         // 100 shows as 100 on the poll after completion.
                         item.Item1.MaxProgress = item.Item1.LimitProgress;
-                        // Result is read only after IsCompleted and not IsCanceled; if the job
-                        // threw, this rethrows its exception to the poller.
+                        // Result is read only once the job ran to completion; a job that threw
+                        // is reported Failed above without reading it.
                         item.Item1.Result = item.Item2.Result;
                         if (item.Item1.Result.IsSuccess)
                         {
@@ -143,6 +147,10 @@ namespace SelvaLin.Client.AddIn.Common.Services
                     if (item.Item2.IsCanceled)
                     {
                         item.Item1.Status = Common.Models.Enums.TaskStatus.Canceled;
+                    }
+                    else if (item.Item2.IsFaulted)
+                    {
+                        item.Item1.Status = Common.Models.Enums.TaskStatus.Failed;
                     }
                     else if (item.Item2.IsCompleted)
                     {
