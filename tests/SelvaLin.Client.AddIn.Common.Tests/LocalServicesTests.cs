@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -66,9 +67,17 @@ namespace SelvaLin.Client.AddIn.Common.Tests
                 File.WriteAllText(Path.Combine(folder.Path, "ClientMessageSync", $"Word-ContextMenu-{Guid.NewGuid()}"), "waiting");
                 using (var word = new ClientSyncService(directoryService, NullLogger<ClientSyncService>.Instance, new TestAppInfo(ClientType.Word)))
                 {
-                    IClientSyncMessage replayed = null;
-                    word.MessageReceived += message => replayed = message;
-                    Assert.Equal("waiting", replayed?.Message);
+                    var replayed = new List<string>();
+                    word.MessageReceived += message => replayed.Add("first " + message.Message);
+                    word.MessageReceived += message => replayed.Add("second " + message.Message);
+                    Assert.Equal(new[] { "first waiting", "second waiting" }, replayed);
+                }
+
+                // A service whose folder can't be made (a file stands in its place) still takes subscribers.
+                File.WriteAllText(Path.Combine(folder.Path, "blocked"), "");
+                using (var blocked = new ClientSyncService(new DirectoryService(new TestAppInfo(), Path.Combine(folder.Path, "blocked")), NullLogger<ClientSyncService>.Instance, new TestAppInfo(ClientType.Word)))
+                {
+                    blocked.MessageReceived += message => { };
                 }
             }
         }

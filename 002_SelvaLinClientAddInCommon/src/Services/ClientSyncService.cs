@@ -23,15 +23,15 @@ namespace SelvaLin.Client.AddIn.Common.Services
             this.directoryService = directoryService ?? throw new System.ArgumentNullException(nameof(directoryService));
             this.logger = logger ?? throw new ArgumentNullException(nameof(logger));
             this.appInfo = appInfo ?? throw new ArgumentNullException(nameof(appInfo));
-            // Failures here are only logged, so the instance may exist with no watcher and a null
-            // message list; the MessageReceived add accessor then throws.
+            // Failures here are only logged, so the instance may exist with no watcher and an
+            // empty message list; subscribers are then taken but receive nothing.
             try
             {
+                this.messages = new List<IClientSyncMessage>();
                 this.basePath = directoryService.CreateClientMessageSyncDirectoryIfNotExist();
                 // The watcher is started before existing files are queued, so a file arriving in
                 // between can be both raised as an event and picked up by SetupMessageQueue.
                 this.SetupFileSystemWatcher();
-                this.messages = new List<IClientSyncMessage>();
                 this.SetupMessageQueue();
             }
             catch (Exception ex)
@@ -46,12 +46,12 @@ namespace SelvaLin.Client.AddIn.Common.Services
             add
             {
                 this.statusChanged += value;
-                // A new subscriber is replayed every message found at startup, and the list is
-                // never cleared, so each later subscriber gets them again.
+                // Only the new subscriber is replayed every message found at startup; the list is
+                // never cleared, so each later subscriber gets them too.
                 for (int i = 0; i < this.messages.Count; i++)
                 {
                     IClientSyncMessage message = this.messages[i];
-                    this.statusChanged.Invoke(message);
+                    value.Invoke(message);
                 }
             }
 
@@ -194,19 +194,24 @@ namespace SelvaLin.Client.AddIn.Common.Services
                         // wait for 100 ms as this is a workaround to fix the issue that sometimes there will be 109/0x80070020 which is caused by desktop antivirus
                         await System.Threading.Tasks.Task.Delay(100);
 
-                        // The read and delete run inside the retry so both are retried together
-                        // when the file is still locked.
+                        // The read and delete run inside the retry so each is retried while the
+                        // file is still locked; once read, a retry only deletes, so subscribers
+                        // get the message once.
+                        ClientSyncMessage msg = null;
                         this.UpdateClientSyncFile(() =>
                         {
                             // Read File...
-                            using (FileStream fs = new FileStream(e.FullPath, FileMode.Open, FileAccess.Read))
-                            using (StreamReader sr = new StreamReader(fs))
+                            if (msg == null)
                             {
-                                ClientSyncMessage msg = new ClientSyncMessage(sr.ReadToEnd(), msgType, busyingAppType);
-                                // Subscribers run on a thread pool thread, not the thread that
-                                // raised the file event.
-                                this.statusChanged?.Invoke(msg);
-                                this.logger.LogInformation($"Succeed to Read FileName {e.Name} at {DateTime.Now}");
+                                using (FileStream fs = new FileStream(e.FullPath, FileMode.Open, FileAccess.Read))
+                                using (StreamReader sr = new StreamReader(fs))
+                                {
+                                    msg = new ClientSyncMessage(sr.ReadToEnd(), msgType, busyingAppType);
+                                    // Subscribers run on a thread pool thread, not the thread that
+                                    // raised the file event.
+                                    this.statusChanged?.Invoke(msg);
+                                    this.logger.LogInformation($"Succeed to Read FileName {e.Name} at {DateTime.Now}");
+                                }
                             }
 
                             // Delete File
