@@ -292,7 +292,7 @@ namespace SelvaLin.Client.AddIn.Common.Services
 
         public void LoadSystemFonts(List<OPBaseFontInfo> fontInfos)
         {
-            new InstalledFontCollection();
+            new InstalledFontCollection().Dispose();
             foreach (OPBaseFontInfo current in fontInfos)
             {
                 if (!fontLanguageDictId2Names.ContainsKey(current.Id))
@@ -312,11 +312,15 @@ namespace SelvaLin.Client.AddIn.Common.Services
                         string name2 = fontFamily.GetName(System.Globalization.CultureInfo.GetCultureInfo("en-US").LCID);
                         ushort num = GetSystemDefaultLangID();
                         string name3 = fontFamily.GetName(num);
-                        // Unlike LoadFonts there is no duplicate-name check here, so two ids that
-                        // resolve to family names already present make Add throw.
-                        fontLanguageDictCn2Local.Add(name, name3);
-                        fontLanguageDictLocal2Cn.Add(name3, name);
-                        fontLanguageDictLocal2Id.Add(name3, current.Id);
+                        // As in LoadFonts the name maps take only the first font with a given
+                        // Chinese name, so an id naming a family already present does not make Add
+                        // throw; the id itself still gets its names.
+                        if (!fontLanguageDictCn2Local.ContainsKey(name))
+                        {
+                            fontLanguageDictCn2Local.Add(name, name3);
+                            fontLanguageDictLocal2Cn.Add(name3, name);
+                            fontLanguageDictLocal2Id.Add(name3, current.Id);
+                        }
                         fontLanguageDictId2Names.Add(current.Id, (name, name2, name3));
                     }
                 }
@@ -468,7 +472,10 @@ namespace SelvaLin.Client.AddIn.Common.Services
                                                 MemoryStream memoryStream = await apiService.GetStreamAsync(font.ImageUrl).ConfigureAwait(false);
                                                 try
                                                 {
-                                                    Image.FromStream(memoryStream).Save(font.ImagePath);
+                                                    using (Image image = Image.FromStream(memoryStream))
+                                                    {
+                                                        image.Save(font.ImagePath);
+                                                    }
                                                 }
                                                 finally
                                                 {
