@@ -562,7 +562,7 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
 
             OnUiThread<object>(() =>
             {
-                notificationService.TryShowM365Form(applicationService.ApplicationHWnd ?? 0, formType.Value);
+                _ = notificationService.TryShowM365Form(applicationService.ApplicationHWnd ?? 0, formType.Value);
                 return null;
             });
             return formType;

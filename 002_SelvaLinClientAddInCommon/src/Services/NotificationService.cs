@@ -73,12 +73,12 @@ namespace SelvaLin.Client.AddIn.Common.Services
         /// <returns></returns>
         public async Task ShowNotificationFormAsync(int hwnd)
         {
+            bool entered = false;
             try
             {
-                // The bool result is ignored. After 30 s the call continues without the lock, yet
-                // finally still releases it.
-                await semaphore.WaitAsync(30000);
-                if (notificationShowTimes == 0)
+                // After 30 s the call gives up: it shows nothing and releases no lock it never took.
+                entered = await semaphore.WaitAsync(30000);
+                if (entered && notificationShowTimes == 0)
                 {
                     Stopwatch sw = Stopwatch.StartNew();
                     CommonSelvaLinFormType? m365FormType = null;
@@ -186,7 +186,7 @@ namespace SelvaLin.Client.AddIn.Common.Services
                         // Subscription forms are created and shown on the synchronization context.
                         await synchronizationContextService.RunAsync(() =>
                         {
-                            this.TryShowM365Form(hwnd, m365FormType.Value);
+                            _ = this.TryShowM365Form(hwnd, m365FormType.Value);
                         });
                     }
                 }
@@ -199,7 +199,10 @@ namespace SelvaLin.Client.AddIn.Common.Services
             finally
             {
                 notificationShowTimes++;
-                semaphore.Release();
+                if (entered)
+                {
+                    semaphore.Release();
+                }
             }
         }
         #endregion
@@ -239,7 +242,7 @@ namespace SelvaLin.Client.AddIn.Common.Services
         /// <summary>
         /// Errors are logged here and not rethrown, so the caller does not see a failure to show.
         /// </summary>
-        internal void TryShowM365Form(int hwnd, CommonSelvaLinFormType formType, Dictionary<string, string> query = null)
+        internal async Task TryShowM365Form(int hwnd, CommonSelvaLinFormType formType, Dictionary<string, string> query = null)
         {
             try
             {
@@ -268,7 +271,7 @@ namespace SelvaLin.Client.AddIn.Common.Services
                     this.pluginInfoService.UpdateUnlicensedM365Info(formType);
                     form = this.formFactory.CreateForm((int)formType, hwnd);
                 }
-                form.Show(query);
+                await form.Show(query);
             } 
             catch (Exception e)
             {
