@@ -260,6 +260,9 @@ namespace SelvaLin.Client.AddIn.Common.Tests
                             await LocalServicesTests.WaitUntil(() => form.WebView?.WebView2Instance.CoreWebView2?.DocumentTitle == "Recognition");
                             Assert.True(form.Visible);
                             Assert.EndsWith("/ocrRecognition.html?origin=test&tab=1", form.WebView.WebView2Instance.CoreWebView2.Source);
+                            // A query part without "=" is a name without a value.
+                            FunctionsTests.Content(functions.OpenForm(recognition, "debug&origin=test"));
+                            await LocalServicesTests.WaitUntil(() => form.WebView.WebView2Instance.CoreWebView2.Source.EndsWith("/ocrRecognition.html?debug=&origin=test"));
                             // The page reaches this same object as its host object.
                             Assert.True(form.WebView.WebView2Instance.CoreWebView2.TryGetHostObject(functions.Name, out var hostObject) && hostObject == functions);
 

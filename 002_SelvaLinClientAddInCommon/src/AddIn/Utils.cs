@@ -118,8 +118,16 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
             var query = HttpUtility.ParseQueryString(value);
             foreach (string key in query.AllKeys)
             {
-                // A key-less part such as "a" in "a&b=1" comes through as a null key, and the
-                // Dictionary indexer throws on a null key.
+                // Key-less parts such as "a" in "a&b=1" come through under a null key, which the
+                // Dictionary indexer throws on; each is a name without a value, as a browser reads it.
+                if (key == null)
+                {
+                    foreach (string name in query.GetValues(key))
+                    {
+                        result[name] = string.Empty;
+                    }
+                    continue;
+                }
                 result[key] = query[key];
             }
             return result;

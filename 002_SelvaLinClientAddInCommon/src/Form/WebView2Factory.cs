@@ -163,16 +163,18 @@ namespace SelvaLin.Client.AddIn.Common.Form
 
             // Setting the token source marks the view as idle and available for reuse.
             webViewPool[webView].CancellationTokenSource = new CancellationTokenSource(); 
+            var cancellationToken = webViewPool[webView].CancellationTokenSource.Token;
             // The continuation is scheduled with the node's token, so cancelling it on reuse stops
-            // the delayed dispose before it runs; a cancelled continuation is never invoked.
+            // the delayed dispose before it runs; a continuation already waiting for the UI thread
+            // sees the token cancelled and leaves the view alone.
             Task.Delay(MaxIdleTime).ContinueWith(async _ => {
                 var action = new Action(() =>
                 {
                     try
                     {
-                        // If the view was removed from the pool before the minute ran out, there
-                        // is nothing left to dispose here.
-                        if (!webViewPool.ContainsKey(webView))
+                        // If the view was reused or removed from the pool before the minute ran
+                        // out, there is nothing to dispose here.
+                        if (cancellationToken.IsCancellationRequested || !webViewPool.ContainsKey(webView))
                             return;
                         webViewPool.Remove(webView);
                         webView.WebView2Instance.Dispose();
@@ -187,7 +189,7 @@ namespace SelvaLin.Client.AddIn.Common.Form
                 // disposed on the UI thread that owns it, not on the thread pool thread that
                 // finished the delay.
                 await synchronizationContextService.RunAsync(action);
-            }, webViewPool[webView].CancellationTokenSource.Token);
+            }, cancellationToken);
             logger.LogInformation($"WebView2Factory set timer to dipose webView2, TraceId: {{TraceId}}, ConstantId: {{ConstantId}}", webView?.WebviewTraceId, webView?.ConstantId);
 
         }
