@@ -89,6 +89,8 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
             try
             {
                 SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged;
+                userService.StatusChanged -= UserContextReader_StatusChanged;
+                userService.AfterLoadUserContextFile -= AfterLoadUserContextFile;
             }
             catch (Exception ex)
             {
@@ -211,6 +213,9 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
                 if (userContextReader.IsLogined)
                 {
                     userManagementLabel = userContextReader.Nickname + "\n";
+                    // The image shown so far is released once replaced, and with it the avatar
+                    // file it holds open.
+                    var previousImage = userManagementImage;
                     try
                     {
                         if (!String.IsNullOrWhiteSpace(userContextReader.Avatar))
@@ -241,6 +246,8 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
 
                         userManagementImage = Resources.ResourceManager.GetObject("_400_400") as Image;
                     }
+
+                    previousImage?.Dispose();
                 }
             }
             catch (Exception ex)

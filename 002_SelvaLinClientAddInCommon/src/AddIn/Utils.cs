@@ -206,11 +206,13 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
 
             try
             {
-                RegistryKey key = (RegistryKey)Registry.CurrentUser.OpenSubKey(subkeypath, false);
-                if (key != null)
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(subkeypath, false))
                 {
-                    // A non-DWORD value makes the cast throw, leaving 5.
-                    uiTheme = (int)key.GetValue(name, 1);
+                    if (key != null)
+                    {
+                        // A non-DWORD value makes the cast throw, leaving 5.
+                        uiTheme = (int)key.GetValue(name, 1);
+                    }
                 }
             }
             catch (Exception)
@@ -253,6 +255,8 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
                 {
                     installPath = (string)rk.GetValue(null, string.Empty);
                 }
+
+                rk?.Dispose();
             }
             catch (Exception)
             {
@@ -308,11 +312,12 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
 
             try
             {
-                RegistryKey key = Registry.CurrentUser.OpenSubKey(subkeypath, false);
-
-                if (key != null)
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(subkeypath, false))
                 {
-                    accentColor = (int)key.GetValue(name, 1);
+                    if (key != null)
+                    {
+                        accentColor = (int)key.GetValue(name, 1);
+                    }
                 }
             }
             catch (Exception)
@@ -415,7 +420,7 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
             {
                 // DriveInfo names end with a backslash, like GetPathRoot on "C:\\x"; UNC roots
                 // match no drive, so freespace stays 0 and the result is false.
-                if (item.Name == pathRoot)
+                if (string.Equals(item.Name, pathRoot, StringComparison.OrdinalIgnoreCase))
                 {
                     freespace = item.TotalFreeSpace;
                     break;
@@ -601,9 +606,8 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
                 return path;
             }
 
-            // GetFileNameWithoutExtension drops anything after the last dot, so "v1.2" is numbered
-            // as "v1 (1)".
-            string folderName = System.IO.Path.GetFileNameWithoutExtension(path);
+            // The whole folder name is kept, dots included, so "v1.2" is numbered as "v1.2 (1)".
+            string folderName = System.IO.Path.GetFileName(path);
             string fileDirectory = System.IO.Path.GetDirectoryName(path);
 
             HashSet<string> existedFolderSet = GetExistingDirectorySet(fileDirectory, folderName);
@@ -776,9 +780,11 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
             ActionOrigin origin = ActionOrigin.SelvaLinTab;
             if (!string.IsNullOrEmpty(control.Tag))
             {
-                // An unknown Tag makes TryParse set origin to the default value taskPane, not
-                // SelvaLinTab; parsing is case-sensitive.
-                Enum.TryParse(control.Tag, out origin);
+                // An unknown Tag keeps SelvaLinTab; parsing is case-sensitive.
+                if (!Enum.TryParse(control.Tag, out origin))
+                {
+                    origin = ActionOrigin.SelvaLinTab;
+                }
             }
 
             return origin.ToString();
@@ -794,7 +800,10 @@ namespace SelvaLin.Client.AddIn.Common.AddIn
             ActionOrigin origin = ActionOrigin.SelvaLinTab;
             if (!string.IsNullOrEmpty(control.Tag))
             {
-                Enum.TryParse(control.Tag, out origin);
+                if (!Enum.TryParse(control.Tag, out origin))
+                {
+                    origin = ActionOrigin.SelvaLinTab;
+                }
             }
 
             return origin;

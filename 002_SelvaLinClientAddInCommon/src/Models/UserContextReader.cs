@@ -38,7 +38,10 @@ namespace SelvaLin.Client.AddIn.Common.Models
                     {
                         // Downloads synchronously inside the getter: the first read blocks, and a
                         // failed download throws to the caller.
-                        new WebClient().DownloadFile(url, result);
+                        using (var webClient = new WebClient())
+                        {
+                            webClient.DownloadFile(url, result);
+                        }
                     }
                 }
                 return result;

@@ -27,15 +27,13 @@ namespace SelvaLin.Client.AddIn.Common.Service
         /// </summary>
         /// <param name="assemblyDirectoryPath">The assembly directory path.</param>
         /// <param name="processService">The process service.</param>
-        /// <exception cref="System.ArithmeticException">assemblyDirectoryPath</exception>
+        /// <exception cref="System.ArgumentException">assemblyDirectoryPath</exception>
         /// <exception cref="System.ArgumentNullException">processService</exception>
         public WebView2RuntimeService(string assemblyDirectoryPath, SelvaLin.Client.Common.Services.IProcessService processService)
         {
             if (string.IsNullOrWhiteSpace(assemblyDirectoryPath))
             {
-                // The constructor throws ArithmeticException, not an argument exception, for a
-                // blank path. Callers that catch by type must use that type.
-                throw new ArithmeticException(nameof(assemblyDirectoryPath));
+                throw new ArgumentException("The assembly directory path is blank.", nameof(assemblyDirectoryPath));
             }
             this.assemblyDirectoryPath = assemblyDirectoryPath;
             this.processService = processService ?? throw new System.ArgumentNullException(nameof(processService));

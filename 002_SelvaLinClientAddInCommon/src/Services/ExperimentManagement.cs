@@ -76,6 +76,8 @@ namespace SelvaLin.Client.AddIn.Common.Services
         {
             try
             {
+                contextWriter.BeforeDeviceExperimentIdAccess -= BeforeDeviceExperimentIdAccess;
+                contextWriter.BeforeUserExperimentIdAccess -= BeforeUserExperimentIdAccess;
                 // Once the refresh token has expired the user group is no longer trusted, so it is
                 // reset to "default" before saving.
                 if (contextWriter.RefreshTokenExpiresOn < DateTimeOffset.UtcNow)

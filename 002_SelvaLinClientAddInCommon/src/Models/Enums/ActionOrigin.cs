@@ -7,7 +7,7 @@ namespace SelvaLin.Client.AddIn.Common.Models.Enums
     public enum ActionOrigin
     {
         /// <summary>
-        /// Default value (0), which GetControlActionOrigin returns when a Tag fails to parse.
+        /// Default value (0).
         /// </summary>
         taskPane,
         HomeTab,

@@ -20,7 +20,10 @@ namespace SelvaLin.Client.AddIn.Common.Models.FormConfigs
     {
         private readonly IAppInfo appInfo;
         private readonly IScreenAdapterService screenAdapterService;
-        private Timer timer;
+        /// <summary>
+        /// One timer per open notice, keyed by its form.
+        /// </summary>
+        private readonly Dictionary<object, Timer> timers = new Dictionary<object, Timer>();
 
         /// <summary>
         /// Each pair is subtracted from the client size, so (-30, -40) makes the size used for
@@ -135,11 +138,11 @@ namespace SelvaLin.Client.AddIn.Common.Models.FormConfigs
             form.Show(wrapper);
 
             // 窗口弹出后，会导致外部应用跳动，以下源码修正
-            if (timer == null)
+            if (!timers.ContainsKey(form))
             {
-                // Only the first Show starts the timer. Its handler keeps the form and offsets
-                // captured then and moves the notice back every 100 ms until the form closes.
-                timer = new Timer
+                // A notice's first Show starts its timer. Its handler keeps the offsets captured
+                // then and moves the notice back every 100 ms until the form closes.
+                var timer = new Timer
                 {
                     Interval = 100
                 };
@@ -147,20 +150,21 @@ namespace SelvaLin.Client.AddIn.Common.Models.FormConfigs
                 {
                     SetFormLocation(form, form.OwnerHwnd.GetValueOrDefault(), formOffsetX, formOffsetY);
                 };
+                timers[form] = timer;
                 timer.Start();
             }
         }
 
         /// <summary>
-        /// Stops and clears the timer so a later Show starts a fresh one.
+        /// Stops and drops the closed notice's timer; the other notices keep theirs.
         /// </summary>
         private void HandleSiteInMessageFormClosed(object sender, FormClosedEventArgs e)
         {
-            if (timer != null)
+            if (this.timers.TryGetValue(sender, out var timer))
             {
-                this.timer.Stop();
-                this.timer.Dispose();
-                this.timer = null;
+                timer.Stop();
+                timer.Dispose();
+                this.timers.Remove(sender);
             }
         }
     }

@@ -95,10 +95,10 @@ namespace SelvaLin.Client.Common.Services
             {
                 case ClientSyncMessageType.ContextMenu:
                     {
-                        // Reading Value on ApplicationHWnd throws when the handle has no value.
                         // The handle read here is not used to create the form, because the
-                        // creation path reads ApplicationHWnd again.
-                        var handle = applicationService.ApplicationHWnd.Value;
+                        // creation path reads ApplicationHWnd again, so a host window not yet
+                        // known does not stop the request.
+                        var handle = applicationService.ApplicationHWnd.GetValueOrDefault();
                         InnerInvokePDFToolBoxFromContextMenu(body, handle);
                         break;
                     }

@@ -159,13 +159,17 @@ namespace SelvaLin.Client.Common.Services
         public Task HandleOfficeFileOpenAsync(string convertedFilePath)
         {
             // The first path handles a file announced by sync message. The entry is removed so
-            // that reopening the same file does not show the preview again.
-            if (convertedFileMessageMap.ContainsKey(convertedFilePath))
+            // that reopening the same file does not show the preview again. The map is locked,
+            // as sync messages fill it from another thread.
+            lock (convertedFileMessageMap)
             {
-                var originPDFFilePath = convertedFileMessageMap[convertedFilePath].OriginPDFFilePath;
-                var eventLogJson = convertedFileMessageMap[convertedFilePath].EventLogJson;
-                convertedFileMessageMap.Remove(convertedFilePath);
-                return synchronizationContextService.RunAsync(() => { ShowForm(originPDFFilePath, eventLogJson); });
+                if (convertedFileMessageMap.ContainsKey(convertedFilePath))
+                {
+                    var originPDFFilePath = convertedFileMessageMap[convertedFilePath].OriginPDFFilePath;
+                    var eventLogJson = convertedFileMessageMap[convertedFilePath].EventLogJson;
+                    convertedFileMessageMap.Remove(convertedFilePath);
+                    return synchronizationContextService.RunAsync(() => { ShowForm(originPDFFilePath, eventLogJson); });
+                }
             }
             // The second path reads the preview marker stored inside the document. It applies only
             // to logged-in users who are not VIP.
@@ -210,7 +214,10 @@ namespace SelvaLin.Client.Common.Services
                     // ConvertedFilePath. Otherwise the dictionary assignment throws inside the
                     // event handler.
                     var previewConvertedFileMessage = JsonConvert.DeserializeObject<PreviewConvertedFileMessage>(body);
-                    convertedFileMessageMap[previewConvertedFileMessage.ConvertedFilePath] = previewConvertedFileMessage;
+                    lock (convertedFileMessageMap)
+                    {
+                        convertedFileMessageMap[previewConvertedFileMessage.ConvertedFilePath] = previewConvertedFileMessage;
+                    }
                     break;
                 default:
                     break;
